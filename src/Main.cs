@@ -4,6 +4,8 @@ using BoneLib.BoneMenu;
 using MelonLoader;
 using UnityEngine;
 
+[assembly: MelonInfo(typeof(QuestDayNight.Main), "Quest Day Night", QuestDayNight.Main.Version, "")]
+
 namespace QuestDayNight;
 
 public class Main : MelonMod

@@ -543,6 +543,101 @@ internal static class Shafts
         for (int i = 0; i < _cells.Length; i++) _cells[i].Known = false;
     }
 
+    /// <summary>
+    /// Surveys the cells round the head a few rays a frame and draws a beam down the sun's line
+    /// into each lit one, facing the eye. strength scales colour, the sun's colour.
+    /// </summary>
+    internal static unsafe void Tick(UnityEngine.Vector3 headAt, UnityEngine.Vector3 eyeAt, Vector3 sun,
+        float strength, Color colour)
+    {
+        if (strength <= 0.001f || !Ensure()) { Hide(); return; }
+        if (!_active) { _active = true; _root.SetActive(true); }
+
+        Vector3 head = Engine.N(headAt), eye = Engine.N(eyeAt);
+        float now = Time.unscaledTime;
+        // Cells are looked at from head height, so a climb or drop of over 3 m starts the grid
+        // over.
+        if (float.IsNaN(_height) || MathF.Abs(head.Y - _height) > 3f) { _height = head.Y; Reset(); }
+        // A turn of the sun by more than about 3° makes every cell looked at before now stale.
+        if (Vector3.Dot(sun, _castSun) < 0.9986f) { _castSun = sun; _stale = now; }
+        int cx = (int)MathF.Floor(head.X / Size), cz = (int)MathF.Floor(head.Z / Size);
+
+        // New, moved or stale cells first, then in turn those older than RecheckEvery. A look
+        // costs two rays.
+        int rays = RaysPerFrame;
+        for (int dz = 0; dz < Cells && rays > 0; dz++)
+            for (int dx = 0; dx < Cells && rays > 0; dx++)
+            {
+                int x = cx - Half + dx, z = cz - Half + dz;
+                ref Cell c = ref _cells[Slot(x, z)];
+                if (c.Known && c.X == x && c.Z == z && c.At >= _stale) continue;
+                rays -= 2;
+                Look(ref c, x, z, sun, now);
+            }
+        for (int n = 0; n < Cells * Cells && rays > 0; n++)
+        {
+            _next = (_next + 1) % (Cells * Cells);
+            int x = cx - Half + _next % Cells, z = cz - Half + _next / Cells;
+            ref Cell c = ref _cells[Slot(x, z)];
+            if (c.X != x || c.Z != z || now - c.At < RecheckEvery) continue;
+            rays -= 2;
+            Look(ref c, x, z, sun, now);
+        }
+
+        // Glow eases in or out over half a second; the first Max glowing cells are drawn.
+        int drawn = 0;
+        for (int dz = 0; dz < Cells; dz++)
+            for (int dx = 0; dx < Cells; dx++)
+            {
+                int x = cx - Half + dx, z = cz - Half + dz;
+                ref Cell c = ref _cells[Slot(x, z)];
+                if (!c.Known || c.X != x || c.Z != z) continue;
+                c.Glow = Engine.Toward(c.Glow, c.Lit ? 1f : 0f, Time.unscaledDeltaTime * 2f);
+                if (c.Glow <= 0.01f || drawn >= Max) continue;
+                Beam(drawn++, new Vector3((x + 0.5f) * Size, _height, (z + 0.5f) * Size), sun, c.Down, c.Glow, eye);
+            }
+        // Beams drawn last frame and not this one are collapsed once.
+        for (int n = drawn; n < _drawn; n++)
+            for (int k = 0; k < 12; k++) _vp[n * 12 + k] = default;
+        _drawn = drawn;
+        _mesh.vertices = _verts;
+        _mesh.colors32 = _colors;
+        _mat.SetColor("_BaseColor", Engine.Rgba(colour.r * strength, colour.g * strength, colour.b * strength, 1f));
+    }
+
+    private static unsafe bool Ensure()
+    {
+        // A failed material is never retried.
+        if (_failed) return false;
+        if (_root != null) return true;
+        _mat = Sky.Blended(BlendMode.One, BlendMode.One, 3004, Texture2D.whiteTexture);
+        if (_mat == null) { _failed = true; return false; }
+        _mask = Physics.DefaultRaycastLayers;
+        _root = new GameObject("QuestDayNight_Shafts");
+        Object.DontDestroyOnLoad(_root);
+        _verts = new Il2CppStructArray<UnityEngine.Vector3>(Max * 12);
+        _colors = new Il2CppStructArray<Color32>(Max * 12);
+        // Past the Il2Cpp array header, at element 0, as in Radar.Ensure.
+        _vp = (UnityEngine.Vector3*)((IntPtr)_verts.Pointer + 4 * IntPtr.Size).ToPointer();
+        _cp = (Color32*)((IntPtr)_colors.Pointer + 4 * IntPtr.Size).ToPointer();
+        // Each beam is a grid of 4 rows by 3 columns: two quads across each of its three spans.
+        var tris = new int[Max * 36];
+        for (int n = 0, t = 0; n < Max; n++)
+            for (int e = 0; e < 3; e++)
+                for (int s = 0; s < 2; s++)
+                {
+                    int k = n * 12 + e * 3 + s;
+                    tris[t++] = k; tris[t++] = k + 3; tris[t++] = k + 1;
+                    tris[t++] = k + 1; tris[t++] = k + 3; tris[t++] = k + 4;
+                }
+        _mesh = Tornado.DynamicMesh("QuestDayNight_Shafts", _verts, _colors, new Vector2[Max * 12], tris);
+        Sky.Part(_root.transform, _mesh, _mat);
+        _drawn = 0;
+        _root.SetActive(false);
+        _active = false;
+        return true;
+    }
+
     private static int Slot(int x, int z)
     {
         // The double modulo maps negative coordinates into range. For example, x = -1 goes to 17.

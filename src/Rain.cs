@@ -126,6 +126,7 @@ internal static partial class Rain
         // The step is capped at 50 ms so a hitch does not carry drops far past where they land.
         float dt = Math.Min(Time.deltaTime, .05f);
         float now = Time.time;
+        Wall(head, wind, dt);
         // Falling through the wind.
         var fall = new Vector3(wind.X, -Fall, wind.Z);
         var along = Vector3.Normalize(fall);

@@ -192,6 +192,7 @@ namespace QuestDayNight
             UpdateLights(sx, sy, sz);
             UpdateClouds(sy);
             UpdateSunSight(head.position, sx, sy, sz);
+            UpdateFlare(sx, sy, sz);
             Vector3 camPos = _cam.transform.position;
             float rain = Now.Rain;
             // Capped at 0.05 s so a long frame can't jump the weather ahead.
@@ -1307,7 +1308,7 @@ namespace QuestDayNight
             return true;
         }
 
-        private static Renderer Part(Transform parent, Mesh mesh, Material mat)
+        internal static Renderer Part(Transform parent, Mesh mesh, Material mat)
         {
             GameObject part = new GameObject("QuestDayNight_Part");
             part.transform.SetParent(parent, false);
@@ -1344,6 +1345,7 @@ namespace QuestDayNight
                 grade.transform.localScale = new Vector3(size, size, 1f);
             }
             _gradeBRenderer.enabled = false;
+            BuildFlare();
             return true;
         }
 

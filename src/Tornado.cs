@@ -541,7 +541,7 @@ namespace QuestDayNight
 
         // ---------- building the pieces -------------------------------------
 
-        private static Mesh DynamicMesh(string name, Il2CppStructArray<UnityEngine.Vector3> verts,
+        internal static Mesh DynamicMesh(string name, Il2CppStructArray<UnityEngine.Vector3> verts,
             Il2CppStructArray<Color32> colors, Vector2[] uv, int[] tris)
         {
             // DontUnloadUnusedAsset keeps it when unused assets are unloaded.
