@@ -29,6 +29,7 @@ namespace UnityEngine
     public sealed class AudioSource : Behaviour
     {
         private bool _playing;
+        private float _startedAt;
 
         public AudioClip clip { get; set; }
         public float volume { get; set; } = 1f;
@@ -41,9 +42,15 @@ namespace UnityEngine
         public float maxDistance { get; set; } = 500f;
         public int priority { get; set; } = 128;
 
-        /// <summary>A source on an inactive object is silent.</summary>
-        public bool isPlaying => _playing && clip != null && enabled && gameObject.activeInHierarchy;
-        public void Play() => _playing = true;
+        /// <summary>A source on an inactive object is silent, and a clip not looped ends.</summary>
+        public bool isPlaying => _playing && clip != null && enabled && gameObject.activeInHierarchy
+            && (loop || Time.unscaledTime - _startedAt < clip.length / pitch);
+
+        public void Play()
+        {
+            _playing = true;
+            _startedAt = Time.unscaledTime;
+        }
     }
 
     public sealed class AudioLowPassFilter : Behaviour
