@@ -32,18 +32,9 @@ internal static partial class Rain
         // Past the Il2Cpp array header, at element 0, as in Radar.Ensure.
         _vp = (UnityEngine.Vector3*)((IntPtr)_verts.Pointer + 4 * IntPtr.Size).ToPointer();
         _cp = (Color32*)((IntPtr)_colors.Pointer + 4 * IntPtr.Size).ToPointer();
-        var uv = new Vector2[quads * 4];
-        var tris = new int[quads * 6];
-        for (int q = 0; q < quads; q++)
-        {
-            // A drop takes the streak on the left half of the picture, its head (the first two
-            // vertices) at the bottom; a splash takes the ring on the right half.
-            float left = q < MaxDrops ? 0f : .5f;
-            uv[q * 4] = new Vector2(left, 0); uv[q * 4 + 1] = new Vector2(left + .5f, 0);
-            uv[q * 4 + 2] = new Vector2(left + .5f, 1); uv[q * 4 + 3] = new Vector2(left, 1);
-            tris[q * 6] = q * 4; tris[q * 6 + 1] = q * 4 + 1; tris[q * 6 + 2] = q * 4 + 2;
-            tris[q * 6 + 3] = q * 4; tris[q * 6 + 4] = q * 4 + 2; tris[q * 6 + 5] = q * 4 + 3;
-        }
+        // A drop takes the streak on the left half of the picture, its head (the first two
+        // vertices) at the bottom; a splash takes the ring on the right half.
+        var (uv, tris) = Tornado.Quads(quads, MaxDrops);
         _mesh = Tornado.DynamicMesh("QuestDayNight_Rain", _verts, _colors, uv, tris);
         Part(_root, _mesh, _mat);
 

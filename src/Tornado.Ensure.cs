@@ -64,16 +64,7 @@ namespace QuestDayNight
             _dc = new Il2CppStructArray<Color32>(quads * 4);
             _dvp = (UnityEngine.Vector3*)((IntPtr)_dv.Pointer + 4 * IntPtr.Size).ToPointer();
             _dcp = (Color32*)((IntPtr)_dc.Pointer + 4 * IntPtr.Size).ToPointer();
-            uv = new Vector2[quads * 4];
-            tris = new int[quads * 6];
-            for (int j = 0; j < quads; j++)
-            {
-                float left = j < Puffs ? 0f : .5f;
-                uv[j * 4] = new Vector2(left, 0); uv[j * 4 + 1] = new Vector2(left + .5f, 0);
-                uv[j * 4 + 2] = new Vector2(left + .5f, 1); uv[j * 4 + 3] = new Vector2(left, 1);
-                tris[j * 6] = j * 4; tris[j * 6 + 1] = j * 4 + 1; tris[j * 6 + 2] = j * 4 + 2;
-                tris[j * 6 + 3] = j * 4; tris[j * 6 + 4] = j * 4 + 2; tris[j * 6 + 5] = j * 4 + 3;
-            }
+            (uv, tris) = Quads(quads, Puffs);
             _debris = DynamicMesh("QuestDayNight_Debris", _dv, _dc, uv, tris);
             Part(_root.transform, _debris, _debrisMat);
 
@@ -107,6 +98,26 @@ namespace QuestDayNight
             _root.SetActive(false);
             _active = false;
             return true;
+        }
+
+        /// <summary>
+        /// The uv and triangles of count quads of four vertices each, two triangles a quad: those
+        /// before split take the left half of the picture, the rest the right half, the first two
+        /// vertices of each at its bottom.
+        /// </summary>
+        internal static (Vector2[] Uv, int[] Tris) Quads(int count, int split)
+        {
+            var uv = new Vector2[count * 4];
+            var tris = new int[count * 6];
+            for (int q = 0; q < count; q++)
+            {
+                float left = q < split ? 0f : .5f;
+                uv[q * 4] = new Vector2(left, 0); uv[q * 4 + 1] = new Vector2(left + .5f, 0);
+                uv[q * 4 + 2] = new Vector2(left + .5f, 1); uv[q * 4 + 3] = new Vector2(left, 1);
+                tris[q * 6] = q * 4; tris[q * 6 + 1] = q * 4 + 1; tris[q * 6 + 2] = q * 4 + 2;
+                tris[q * 6 + 3] = q * 4; tris[q * 6 + 4] = q * 4 + 2; tris[q * 6 + 5] = q * 4 + 3;
+            }
+            return (uv, tris);
         }
     }
 }
