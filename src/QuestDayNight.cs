@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using BoneLib;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
@@ -519,6 +520,10 @@ internal static class Shafts
     }
 
     private static readonly Cell[] _cells = new Cell[Cells * Cells];
+    /// <summary>The cells of the square round the head, nearest its middle first.</summary>
+    private static readonly int[] Nearest = Enumerable.Range(0, Cells * Cells)
+        .OrderBy(i => (i % Cells - Half + 0.5f) * (i % Cells - Half + 0.5f) + (i / Cells - Half + 0.5f) * (i / Cells - Half + 0.5f))
+        .ToArray();
     private static GameObject _root;
     private static Mesh _mesh;
     private static Material _mat;
@@ -584,18 +589,18 @@ internal static class Shafts
             Look(ref c, x, z, sun, now);
         }
 
-        // Glow eases in or out over half a second; the first Max glowing cells are drawn.
+        // Glow eases in or out over half a second; the Max glowing cells nearest the head are
+        // drawn.
         int drawn = 0;
-        for (int dz = 0; dz < Cells; dz++)
-            for (int dx = 0; dx < Cells; dx++)
-            {
-                int x = cx - Half + dx, z = cz - Half + dz;
-                ref Cell c = ref _cells[Slot(x, z)];
-                if (!c.Known || c.X != x || c.Z != z) continue;
-                c.Glow = Engine.Toward(c.Glow, c.Lit ? 1f : 0f, Time.unscaledDeltaTime * 2f);
-                if (c.Glow <= 0.01f || drawn >= Max) continue;
-                Beam(drawn++, new Vector3((x + 0.5f) * Size, _height, (z + 0.5f) * Size), sun, c.Down, c.Glow, eye);
-            }
+        foreach (int i in Nearest)
+        {
+            int x = cx - Half + i % Cells, z = cz - Half + i / Cells;
+            ref Cell c = ref _cells[Slot(x, z)];
+            if (!c.Known || c.X != x || c.Z != z) continue;
+            c.Glow = Engine.Toward(c.Glow, c.Lit ? 1f : 0f, Time.unscaledDeltaTime * 2f);
+            if (c.Glow <= 0.01f || drawn >= Max) continue;
+            Beam(drawn++, new Vector3((x + 0.5f) * Size, _height, (z + 0.5f) * Size), sun, c.Down, c.Glow, eye);
+        }
         // Beams drawn last frame and not this one are collapsed once.
         for (int n = drawn; n < _drawn; n++)
             for (int k = 0; k < 12; k++) _vp[n * 12 + k] = default;

@@ -285,13 +285,16 @@ public class Jobs : Game
     [Fact]
     public void Sunbeams_StandInTheLitCellsRoundThePlayerAndTheFlareShowsTowardALowSun()
     {
-        Press("Golden Hour");
+        // Beside the roof, with the noon sun high in the south.
+        MovePlayer(new Vector3(4f, 0f, 0f));
         Run(6f);
         var cells = Beams();
-        Assert.True(cells.Count > 30);
-        Assert.All(cells, c => Assert.True(MathF.Abs(c.x) < 8f && MathF.Abs(c.z) < 8f));
-        Assert.DoesNotContain(cells, c => c.x > 5f && c.x < 11f && c.z > -3f && c.z < 3f && c.x < 10f);
+        Assert.Contains(cells, c => c.x < 4f);
+        Assert.All(cells, c => Assert.True(MathF.Abs(c.x - 4f) < 7.2f && MathF.Abs(c.z) < 7.2f));
+        Assert.DoesNotContain(cells, c => c.x > 5.5f && c.x < 10.5f && c.z > -2.5f && c.z < 2f);
 
+        MovePlayer(Vector3.zero);
+        Press("Golden Hour");
         Set("Sunbeam Strength", 2f);
         LookAt(new Vector3(-0.99f, 0.14f, 0.06f));
         Run(1f);
