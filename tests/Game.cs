@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BoneLib.BoneMenu;
@@ -69,6 +70,22 @@ public abstract class Game : IDisposable
     protected static void MovePlayer(Vector3 feet) => BoneLib.Player.RigManager.transform.position = feet;
 
     protected static void LookAt(Vector3 direction) => BoneLib.Player.Head.rotation = Quaternion.LookRotation(direction);
+
+    protected const int MaxDrops = 2600;
+
+    protected static Mesh RainMesh() =>
+        Drawn("QuestDayNight_Rain").Select(r => r.GetComponent<MeshFilter>()!.sharedMesh).Single(m => m.name == "QuestDayNight_Rain");
+
+    /// <summary>Where each falling drop's head is: the middle of its quad's first two vertices.</summary>
+    protected static List<Vector3> DropHeads()
+    {
+        var v = RainMesh().vertices;
+        return Enumerable.Range(0, MaxDrops).Where(i => !v[i * 4].Equals(v[i * 4 + 2])).Select(i => (v[i * 4] + v[i * 4 + 1]) * 0.5f).ToList();
+    }
+
+    /// <summary>The first grade quad's green: half the grade, sRGB-encoded.</summary>
+    protected static float Grade() =>
+        Drawn("QuestDayNight_View").First(r => r.sharedMaterial.renderQueue == 4000).sharedMaterial.GetColor("_BaseColor").g;
 
     protected int Warnings => Log.ToString().Split('\n').Count(l => l.Contains("[WARNING]"));
 }

@@ -8,13 +8,14 @@ using BoneLib.BoneMenu;
 using QuestDayNight.Example;
 using UnityEngine;
 using Xunit;
+using Object = UnityEngine.Object;
 
 namespace QuestDayNight.Tests;
 
 /// <summary>One test a job of ../shared/JOBS.md, run through the mod as the start joins it.</summary>
 public class Jobs : Game
 {
-    private const int MaxDrops = 2600, MaxSplashes = 160;
+    private const int MaxSplashes = 160;
 
     [Fact]
     public void Load_FindsTheModCreatesEveryPreferenceTakingSavedValuesAndBuildsTheMenu()
@@ -130,14 +131,13 @@ public class Jobs : Game
         Toggle("Rain");
         Run(14f);
 
-        Mesh drops = Drawn("QuestDayNight_Rain").Select(r => r.GetComponent<MeshFilter>()!.sharedMesh).Single(m => m.name == "QuestDayNight_Rain");
-        var v = drops.vertices;
-        var c = drops.colors32;
-        var heads = Enumerable.Range(0, MaxDrops).Where(i => !v[i * 4].Equals(v[i * 4 + 2]))
-            .Select(i => (v[i * 4] + v[i * 4 + 1]) * 0.5f).ToList();
+        var heads = DropHeads();
         Assert.True(heads.Count > 1000);
         Assert.All(heads, h => Assert.True(h.y > -0.01f));
         Assert.DoesNotContain(heads, h => h.y < 3f && h.x > 6.5f && h.x < 9.5f && h.z > -1.5f && h.z < 1.5f);
+        Mesh drops = RainMesh();
+        var v = drops.vertices;
+        var c = drops.colors32;
         var splashes = Enumerable.Range(MaxDrops, MaxSplashes).Where(q => c[q * 4].a > 0).Select(q => v[q * 4]).ToList();
         Assert.NotEmpty(splashes);
         Assert.All(splashes, s => Assert.True(MathF.Abs(s.y) < 0.05f && MathF.Sqrt(s.x * s.x + s.z * s.z) < 12.2f));
@@ -279,9 +279,6 @@ public class Jobs : Game
         Assert.Single(Drawn("QuestDayNight_View"));
     }
 
-    /// <summary>The first grade quad's green: half the grade, sRGB-encoded.</summary>
-    private static float Grade() => Drawn("QuestDayNight_View").First(r => r.sharedMaterial.renderQueue == 4000).sharedMaterial.GetColor("_BaseColor").g;
-
     [Fact]
     public void Sunbeams_StandInTheLitCellsRoundThePlayerAndTheFlareShowsTowardALowSun()
     {
@@ -388,20 +385,13 @@ public class Jobs : Game
         Level.Load();
         Host.Run(Mod, 1, 0.05f);
         Assert.InRange(Horizontal(Tornado.Position - Engine.N(Head)), 229f, 231f);
-        Assert.True(Drops() < 100);
+        Assert.True(DropHeads().Count < 100);
         Assert.Empty(Active("QuestDayNight_Sandbox"));
         Assert.Empty(Active("QuestDayNight_Shadow"));
         Run(2.75f);
         Assert.False(One("SkyDome").GetComponent<MeshRenderer>()!.enabled);
         Assert.Single(Active("QuestDayNight_Sandbox"));
         Assert.Empty(Active("QuestDayNight_Shadow"));
-    }
-
-    private static int Drops()
-    {
-        Mesh drops = Drawn("QuestDayNight_Rain").Select(r => r.GetComponent<MeshFilter>()!.sharedMesh).Single(m => m.name == "QuestDayNight_Rain");
-        var v = drops.vertices;
-        return Enumerable.Range(0, MaxDrops).Count(i => !v[i * 4].Equals(v[i * 4 + 2]));
     }
 
     [Fact]
@@ -465,12 +455,21 @@ public class Jobs : Game
     public void AFaultInAFrame_IsLoggedAtMostOnceIn10SecondsAndTheFramesGoOn()
     {
         Run(2f);
-        var screen = (Texture2D)One("QuestDayNight_Radar").GetComponent<MeshRenderer>()!.sharedMaterial.GetTexture("_BaseMap");
-        screen.Apply(false, true);
+        GameObject panel = One("QuestDayNight_Radar");
+        // The radar's picture can no longer be written, so every frame fails at its upload.
+        ((Texture2D)panel.GetComponent<MeshRenderer>()!.sharedMaterial.GetTexture("_BaseMap")).Apply(false, true);
         float hour = Main.Hour.Value;
-        Run(15f);
-        Assert.Equal(2, Warnings);
-        Assert.Contains("[WARNING] Day and night: ", Log.ToString());
-        Assert.True(Main.Hour.Value > hour + 0.2f);
+        try
+        {
+            Run(15f);
+            Assert.Equal(2, Warnings);
+            Assert.Contains("[WARNING] Day and night: ", Log.ToString());
+            Assert.True(Main.Hour.Value > hour + 0.2f);
+        }
+        finally
+        {
+            // A new screen is built for the tests after this one.
+            Object.Destroy(panel);
+        }
     }
 }
