@@ -298,6 +298,14 @@ public class Jobs : Game
         GameObject flare = One("QuestDayNight_Flare");
         Material burst = flare.GetComponentsInChildren<MeshRenderer>(false).Select(r => r.sharedMaterial).Last();
         Assert.InRange(burst.GetColor("_BaseColor").r, 1.5f, 2.01f);
+        var wall = new GameObject("Wall");
+        wall.transform.position = new Vector3(-3f, 2f, 0f);
+        wall.AddComponent<BoxCollider>().size = new Vector3(0.5f, 6f, 6f);
+        Run(1f);
+        Assert.Empty(Active("QuestDayNight_Flare"));
+        Object.Destroy(wall);
+        Run(1f);
+        Assert.Single(Active("QuestDayNight_Flare"));
         LookAt(new Vector3(0.99f, 0f, 0f));
         Run(1f);
         Assert.Empty(Active("QuestDayNight_Flare"));
