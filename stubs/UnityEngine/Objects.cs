@@ -76,8 +76,6 @@ namespace UnityEngine
         internal bool Kept;
         private bool _active = true;
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name)
         {
             this.name = name;
@@ -211,8 +209,6 @@ namespace UnityEngine
                 if (t == other) return true;
             return false;
         }
-
-        public void SetParent(Transform newParent) => SetParent(newParent, true);
 
         public void SetParent(Transform newParent, bool worldPositionStays)
         {

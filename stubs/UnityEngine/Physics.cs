@@ -8,9 +8,9 @@ using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
 namespace UnityEngine
 {
-    public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
+    public enum QueryTriggerInteraction { Ignore = 1 }
 
-    public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
+    public enum ForceMode { VelocityChange = 2 }
 
     public struct RaycastHit
     {
@@ -32,7 +32,6 @@ namespace UnityEngine
 
         protected Collider() => All.Add(this);
 
-        public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
 
@@ -102,16 +101,8 @@ namespace UnityEngine
         public Vector3 velocity { get; set; }
         public Vector3 worldCenterOfMass => transform.position;
 
-        public void AddForce(Vector3 force, ForceMode mode)
-        {
-            velocity += mode switch
-            {
-                ForceMode.VelocityChange => force,
-                ForceMode.Impulse => force / mass,
-                ForceMode.Acceleration => force * Time.deltaTime,
-                _ => force * Time.deltaTime / mass,
-            };
-        }
+        /// <summary>A change of velocity, the one mode there is here.</summary>
+        public void AddForce(Vector3 force, ForceMode mode) => velocity += force;
     }
 
     public static class Physics
@@ -120,7 +111,7 @@ namespace UnityEngine
         public const int DefaultRaycastLayers = -5;
 
         private static IEnumerable<Collider> Candidates(int mask, QueryTriggerInteraction triggers) =>
-            Collider.All.Where(c => c.enabled && c.gameObject.activeInHierarchy && (mask & (1 << c.gameObject.layer)) != 0
+            Collider.All.Where(c => c.gameObject.activeInHierarchy && (mask & (1 << c.gameObject.layer)) != 0
                 && !(c.isTrigger && triggers == QueryTriggerInteraction.Ignore));
 
         private static RaycastHit[] Hits(Vector3 origin, Vector3 direction, float reach, int mask, QueryTriggerInteraction triggers)

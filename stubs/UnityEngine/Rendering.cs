@@ -83,7 +83,6 @@ namespace UnityEngine
         public bool HasProperty(string property) => shader.Properties.Contains(property);
 
         public void SetFloat(string property, float value) => _floats[property] = value;
-        public float GetFloat(string property) => _floats.GetValueOrDefault(property);
         public void SetColor(string property, Color value) => _colors[property] = value;
         public Color GetColor(string property) => _colors.GetValueOrDefault(property);
         public void SetTexture(string property, Texture value) => _textures[property] = value;
@@ -94,7 +93,6 @@ namespace UnityEngine
         public Vector2 GetTextureScale(string property) => _scales.GetValueOrDefault(property, new Vector2(1, 1));
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
         public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
     }
 
     public class Texture : Object
