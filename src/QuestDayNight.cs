@@ -622,9 +622,8 @@ internal static class Shafts
         Object.DontDestroyOnLoad(_root);
         _verts = new Il2CppStructArray<UnityEngine.Vector3>(Max * 12);
         _colors = new Il2CppStructArray<Color32>(Max * 12);
-        // Past the Il2Cpp array header, at element 0, as in Radar.Ensure.
-        _vp = (UnityEngine.Vector3*)((IntPtr)_verts.Pointer + 4 * IntPtr.Size).ToPointer();
-        _cp = (Color32*)((IntPtr)_colors.Pointer + 4 * IntPtr.Size).ToPointer();
+        _vp = Engine.First(_verts);
+        _cp = Engine.First(_colors);
         // Each beam is a grid of 4 rows by 3 columns: two quads across each of its three spans.
         var tris = new int[Max * 36];
         for (int n = 0, t = 0; n < Max; n++)

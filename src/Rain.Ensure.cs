@@ -29,9 +29,8 @@ internal static partial class Rain
         const int quads = MaxDrops + MaxSplashes;
         _verts = new Il2CppStructArray<UnityEngine.Vector3>(quads * 4);
         _colors = new Il2CppStructArray<Color32>(quads * 4);
-        // Past the Il2Cpp array header, at element 0, as in Radar.Ensure.
-        _vp = (UnityEngine.Vector3*)((IntPtr)_verts.Pointer + 4 * IntPtr.Size).ToPointer();
-        _cp = (Color32*)((IntPtr)_colors.Pointer + 4 * IntPtr.Size).ToPointer();
+        _vp = Engine.First(_verts);
+        _cp = Engine.First(_colors);
         // A drop takes the streak on the left half of the picture, its head (the first two
         // vertices) at the bottom; a splash takes the ring on the right half.
         var (uv, tris) = Tornado.Quads(quads, MaxDrops);

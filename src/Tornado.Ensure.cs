@@ -39,9 +39,8 @@ namespace QuestDayNight
             // The funnel: the core's rings, then the shell's, ShellVerts further on.
             _fv = new Il2CppStructArray<UnityEngine.Vector3>(2 * ShellVerts);
             _fc = new Il2CppStructArray<Color32>(2 * ShellVerts);
-            // Past the Il2Cpp array header, at element 0, as in Radar.Ensure.
-            _fvp = (UnityEngine.Vector3*)((IntPtr)_fv.Pointer + 4 * IntPtr.Size).ToPointer();
-            _fcp = (Color32*)((IntPtr)_fc.Pointer + 4 * IntPtr.Size).ToPointer();
+            _fvp = Engine.First(_fv);
+            _fcp = Engine.First(_fc);
             var uv = new Vector2[2 * ShellVerts];
             var tris = new int[2 * Rings * Sides * 6];
             for (int layer = 0, t = 0; layer < 2; layer++)
@@ -62,8 +61,8 @@ namespace QuestDayNight
             const int quads = Puffs + Bits;
             _dv = new Il2CppStructArray<UnityEngine.Vector3>(quads * 4);
             _dc = new Il2CppStructArray<Color32>(quads * 4);
-            _dvp = (UnityEngine.Vector3*)((IntPtr)_dv.Pointer + 4 * IntPtr.Size).ToPointer();
-            _dcp = (Color32*)((IntPtr)_dc.Pointer + 4 * IntPtr.Size).ToPointer();
+            _dvp = Engine.First(_dv);
+            _dcp = Engine.First(_dc);
             (uv, tris) = Quads(quads, Puffs);
             _debris = DynamicMesh("QuestDayNight_Debris", _dv, _dc, uv, tris);
             Part(_root.transform, _debris, _debrisMat);
