@@ -35,7 +35,7 @@ public static class Level
         for (int c = 0; c < 3; c++) ambient[c, 0] = 0.08f;
         RenderSettings.ambientProbe = ambient;
         SpawnPlayer();
-        Hooking.LevelLoaded(new LevelInfo { title = "Sandbox" });
+        Hooking.LevelLoaded(new LevelInfo());
     }
 
     private static void SpawnPlayer()

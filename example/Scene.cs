@@ -29,19 +29,23 @@ public static class Scene
             Console.WriteLine($"  sound {Path(a.transform)}: {(a.isPlaying ? "playing" : "silent")}, volume {a.volume:0.00}" +
                 (filter != null ? $", cut-off {filter.cutoffFrequency:0} Hz" : ""));
         }
-        foreach (Rigidbody b in Object.FindObjectsOfType<Rigidbody>().Where(b => b.name.StartsWith("Crate")))
+        foreach (Rigidbody b in Object.FindObjectsOfType<Rigidbody>().Where(b => b.name.StartsWith("Crate"))
+                     .Concat(Player.RigManager.physicsRig.GetComponentsInChildren<Rigidbody>(true)))
             Console.WriteLine($"  {b.name} at {b.transform.position}: velocity {b.velocity}");
     }
 
-    /// <summary>Triangles with any area: a collapsed quad draws nothing.</summary>
+    /// <summary>Triangles with any area and, where the mesh has vertex colours, any alpha: a
+    /// collapsed or clear quad draws nothing.</summary>
     public static int Drawn(Mesh? mesh)
     {
         if (mesh == null) return 0;
         var v = mesh.vertices;
+        var c = mesh.colors32;
         var t = mesh.triangles;
         int drawn = 0;
         for (int i = 0; i + 2 < t.Length; i += 3)
-            if (Vector3.Cross(v[t[i + 1]] - v[t[i]], v[t[i + 2]] - v[t[i]]).sqrMagnitude > 1e-14f) drawn++;
+            if (Vector3.Cross(v[t[i + 1]] - v[t[i]], v[t[i + 2]] - v[t[i]]).sqrMagnitude > 1e-14f
+                && (c.Length == 0 || c[t[i]].a + c[t[i + 1]].a + c[t[i + 2]].a > 0)) drawn++;
         return drawn;
     }
 

@@ -24,6 +24,7 @@ internal static partial class Rain
         _mask = Physics.DefaultRaycastLayers;
         _root = new GameObject("QuestDayNight_Rain");
         Object.DontDestroyOnLoad(_root);
+        for (int i = 0; i < MaxDrops; i++) _alpha[i] = (byte)(255 * (.4f + .6f * (float)_rng.NextDouble()));
 
         // The drops' quads, then the splashes', four vertices each, written in world space.
         const int quads = MaxDrops + MaxSplashes;

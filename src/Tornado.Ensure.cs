@@ -16,9 +16,9 @@ namespace QuestDayNight
             // A failed material is never retried; the tornado just stays away.
             if (_failed) return false;
             if (_root != null) return true;
-            _funnelMat = Sky.Blended(BlendMode.SrcAlpha, BlendMode.OneMinusSrcAlpha, 3002, FunnelTexture());
-            _debrisMat = Sky.Blended(BlendMode.SrcAlpha, BlendMode.OneMinusSrcAlpha, 3003, DebrisTexture());
-            _wallMat = Sky.Blended(BlendMode.SrcAlpha, BlendMode.OneMinusSrcAlpha, 3001, CloudTexture());
+            _funnelMat = Sky.Blended(BlendMode.SrcAlpha, BlendMode.OneMinusSrcAlpha, 2998, FunnelTexture());
+            _debrisMat = Sky.Blended(BlendMode.SrcAlpha, BlendMode.OneMinusSrcAlpha, 2999, DebrisTexture());
+            _wallMat = Sky.Blended(BlendMode.SrcAlpha, BlendMode.OneMinusSrcAlpha, 2997, CloudTexture());
             if (_funnelMat == null || _debrisMat == null || _wallMat == null) { _failed = true; return false; }
             _mask = Physics.DefaultRaycastLayers;
             _hits = new Il2CppReferenceArray<Collider>(MaxBodies * 4);

@@ -76,11 +76,15 @@ public abstract class Game : IDisposable
     protected static Mesh RainMesh() =>
         Drawn("QuestDayNight_Rain").Select(r => r.GetComponent<MeshFilter>()!.sharedMesh).Single(m => m.name == "QuestDayNight_Rain");
 
-    /// <summary>Where each falling drop's head is: the middle of its quad's first two vertices.</summary>
+    /// <summary>Where each drawn drop's head is: the middle of its quad's first two vertices, where
+    /// the quad has length and alpha.</summary>
     protected static List<Vector3> DropHeads()
     {
-        var v = RainMesh().vertices;
-        return Enumerable.Range(0, MaxDrops).Where(i => !v[i * 4].Equals(v[i * 4 + 2])).Select(i => (v[i * 4] + v[i * 4 + 1]) * 0.5f).ToList();
+        Mesh mesh = RainMesh();
+        var v = mesh.vertices;
+        var c = mesh.colors32;
+        return Enumerable.Range(0, MaxDrops).Where(i => !v[i * 4].Equals(v[i * 4 + 2]) && c[i * 4].a > 0)
+            .Select(i => (v[i * 4] + v[i * 4 + 1]) * 0.5f).ToList();
     }
 
     /// <summary>The first grade quad's green: half the grade, sRGB-encoded.</summary>

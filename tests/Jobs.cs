@@ -12,7 +12,7 @@ using Object = UnityEngine.Object;
 
 namespace QuestDayNight.Tests;
 
-/// <summary>One test a job of ../shared/JOBS.md, run through the mod as the start joins it.</summary>
+/// <summary>One test a job of the mod (the README lists them), run through the mod as the start joins it.</summary>
 public class Jobs : Game
 {
     private const int MaxSplashes = 160;
@@ -357,6 +357,13 @@ public class Jobs : Game
         MovePlayer(Vector3.zero);
         Run(3f);
         Assert.NotEmpty(Active("QuestDayNight_Shadow"));
+        Set("Rain Amount", 1f);
+        Toggle("Rain");
+        Run(6f);
+        Assert.Empty(Active("QuestDayNight_Shadow"));
+        Toggle("Rain");
+        Run(6f);
+        Assert.NotEmpty(Active("QuestDayNight_Shadow"));
         Set("Time (hour)", 6f);
         Run(0.5f);
         Assert.Empty(Active("QuestDayNight_Shadow"));
@@ -421,6 +428,8 @@ public class Jobs : Game
                 Run(1f);
             }
             Assert.Empty(strikes);
+            Assert.Contains(Drawn("QuestDayNight_Sky"), r => r.GetComponent<MeshFilter>()!.sharedMesh.name == "QuestDayNight_Stars");
+            Assert.True(DropHeads().Count > 1000);
             Sync.Read(state);
             Assert.Equal(new[] { 20f, 0.8f, 1f, 600f, 1f, 4f }, state.Take(6));
             Assert.Equal(4, Tornado.Rating);
@@ -429,10 +438,12 @@ public class Jobs : Game
             Sync.StrikeAt(10f, 20f, 7);
             Assert.Equal(new[] { false }, strikes);
 
-            Run(4f);
+            Run(6f);
             Sync.Read(state);
             Assert.Equal(Main.Hour.Value, state[0]);
             Assert.Equal(0f, state[1]);
+            Assert.DoesNotContain(Drawn("QuestDayNight_Sky"), r => r.GetComponent<MeshFilter>()!.sharedMesh.name == "QuestDayNight_Stars");
+            Assert.Empty(Active("QuestDayNight_Rain"));
             Sync.Write(new[] { 20f });
             Sync.Release();
             Sync.Read(state);

@@ -20,7 +20,6 @@ namespace BoneLib
 
     public struct LevelInfo
     {
-        public string title;
     }
 
     public static class Hooking
@@ -36,21 +35,16 @@ namespace BoneLib.BoneMenu
 {
     public abstract class Element
     {
-        protected Element(string name, Color color)
-        {
-            ElementName = name;
-            ElementColor = color;
-        }
+        protected Element(string name) => ElementName = name;
 
         public string ElementName { get; }
-        public Color ElementColor { get; }
     }
 
     public sealed class Page : Element
     {
-        private Page(string name, Color color) : base(name, color) { }
+        private Page(string name) : base(name) { }
 
-        public static Page Root { get; } = new("Root", Color.white);
+        public static Page Root { get; } = new("Root");
         public List<Element> Elements { get; } = new();
 
         private T Add<T>(T element) where T : Element
@@ -59,26 +53,26 @@ namespace BoneLib.BoneMenu
             return element;
         }
 
-        public Page CreatePage(string name, Color color) => Add(new Page(name, color));
+        public Page CreatePage(string name, Color color) => Add(new Page(name));
 
         public BoolElement CreateBool(string name, Color color, bool startValue, Action<bool> callback) =>
-            Add(new BoolElement(name, color, startValue, callback));
+            Add(new BoolElement(name, startValue, callback));
 
         public FloatElement CreateFloat(string name, Color color, float startValue, float increment, float minValue, float maxValue, Action<float> callback) =>
-            Add(new FloatElement(name, color, startValue, increment, minValue, maxValue, callback));
+            Add(new FloatElement(name, startValue, increment, minValue, maxValue, callback));
 
         public FunctionElement CreateFunction(string name, Color color, Action callback) =>
-            Add(new FunctionElement(name, color, callback));
+            Add(new FunctionElement(name, callback));
 
         public EnumElement CreateEnum(string name, Color color, Enum value, Action<Enum> callback) =>
-            Add(new EnumElement(name, color, value, callback));
+            Add(new EnumElement(name, value, callback));
     }
 
     public sealed class BoolElement : Element
     {
         private readonly Action<bool> _callback;
 
-        internal BoolElement(string name, Color color, bool value, Action<bool> callback) : base(name, color)
+        internal BoolElement(string name, bool value, Action<bool> callback) : base(name)
         {
             Value = value;
             _callback = callback;
@@ -97,7 +91,7 @@ namespace BoneLib.BoneMenu
     {
         private readonly Action<float> _callback;
 
-        internal FloatElement(string name, Color color, float value, float increment, float min, float max, Action<float> callback) : base(name, color)
+        internal FloatElement(string name, float value, float increment, float min, float max, Action<float> callback) : base(name)
         {
             Value = value;
             Increment = increment;
@@ -125,7 +119,7 @@ namespace BoneLib.BoneMenu
     public sealed class FunctionElement : Element
     {
         private readonly Action _callback;
-        internal FunctionElement(string name, Color color, Action callback) : base(name, color) => _callback = callback;
+        internal FunctionElement(string name, Action callback) : base(name) => _callback = callback;
         public void Press() => _callback();
     }
 
@@ -133,7 +127,7 @@ namespace BoneLib.BoneMenu
     {
         private readonly Action<Enum> _callback;
 
-        internal EnumElement(string name, Color color, Enum value, Action<Enum> callback) : base(name, color)
+        internal EnumElement(string name, Enum value, Action<Enum> callback) : base(name)
         {
             Value = value;
             _callback = callback;

@@ -21,7 +21,6 @@ namespace UnityEngine
         public int m_Collider;
 
         public Vector3 point => m_Point;
-        public Vector3 normal => m_Normal;
         public float distance => m_Distance;
         public Collider collider => Object.FromInstanceID(m_Collider) as Collider;
     }

@@ -157,7 +157,6 @@ namespace UnityEngine
     {
         private Vector3[] _vertices = Array.Empty<Vector3>();
         private Color32[] _colors = Array.Empty<Color32>();
-        private Vector2[] _uv = Array.Empty<Vector2>();
         private int[] _triangles = Array.Empty<int>();
 
         public int vertexCount => _vertices.Length;
@@ -189,8 +188,7 @@ namespace UnityEngine
 
         public Il2CppStructArray<Vector2> uv
         {
-            get => _uv;
-            set => _uv = Sized(value.ToArray(), "uv");
+            set => Sized(value.ToArray(), "uv");
         }
 
         public Il2CppStructArray<int> triangles
@@ -215,7 +213,6 @@ namespace UnityEngine
         {
             _vertices = Array.Empty<Vector3>();
             _colors = Array.Empty<Color32>();
-            _uv = Array.Empty<Vector2>();
             _triangles = Array.Empty<int>();
         }
 
