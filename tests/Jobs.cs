@@ -310,12 +310,7 @@ public class Jobs : Game
         Run(1f);
         Assert.Empty(Active("QuestDayNight_Flare"));
 
-        Set("Rain Amount", 1f);
-        Toggle("Rain");
-        Run(6f);
-        Assert.Empty(Active("QuestDayNight_Shafts"));
-        Toggle("Rain");
-        Run(6f);
+        HeavyRainHides("QuestDayNight_Shafts");
         Assert.NotEmpty(Beams());
         Press("Midnight");
         Run(0.1f);
@@ -324,6 +319,17 @@ public class Jobs : Game
         Toggle("Sunbeams");
         Run(0.1f);
         Assert.Empty(Active("QuestDayNight_Shafts"));
+    }
+
+    /// <summary>Rain at amount 1 for 6 s hides the part; then 6 s with the rain off.</summary>
+    private void HeavyRainHides(string part)
+    {
+        Set("Rain Amount", 1f);
+        Toggle("Rain");
+        Run(6f);
+        Assert.Empty(Active(part));
+        Toggle("Rain");
+        Run(6f);
     }
 
     /// <summary>Where each drawn beam crosses head height: its cell's centre.</summary>
@@ -357,12 +363,7 @@ public class Jobs : Game
         MovePlayer(Vector3.zero);
         Run(3f);
         Assert.NotEmpty(Active("QuestDayNight_Shadow"));
-        Set("Rain Amount", 1f);
-        Toggle("Rain");
-        Run(6f);
-        Assert.Empty(Active("QuestDayNight_Shadow"));
-        Toggle("Rain");
-        Run(6f);
+        HeavyRainHides("QuestDayNight_Shadow");
         Assert.NotEmpty(Active("QuestDayNight_Shadow"));
         Set("Time (hour)", 6f);
         Run(0.5f);
