@@ -23,7 +23,7 @@ namespace QuestDayNight
         static float _nextSweep;
         static float _range = 600f;
         static float _tx, _tz, _mx, _mz, _speed, _size, _storm, _rain;
-        static int _ef;
+        static int _ef, _blink;
         static bool _tornado, _failed, _active;
         static System.Numerics.Vector3 _at, _wind;
         static float _place = float.NaN;
@@ -53,7 +53,13 @@ namespace QuestDayNight
             // World state is sampled only when a sweep starts, so every row of one image shows the
             // same moment even while the tornado moves.
             if (_row < 0 && Time.unscaledTime >= _nextSweep) Begin(head, storm, rain, wind);
-            if (_row < 0) return;
+            if (_row < 0)
+            {
+                // Between sweeps the overlays are drawn and uploaded again each half second, so
+                // the EF4 and above warning blinks at 1 Hz.
+                if (_tornado && _ef >= 4 && (int)(Time.unscaledTime * 2f) != _blink) { _blink = (int)(Time.unscaledTime * 2f); Overlays(); _tex.SetPixels32(_native); _tex.Apply(false, false); }
+                return;
+            }
 
             int until = Math.Min(Panel, _row + RowsPerFrame);
             for (; _row < until; _row++) DrawRow(_row);

@@ -495,7 +495,7 @@ internal static partial class Rain
         // This normalises the peak to .6.
         float scale = .6f / heat;
         for (int i = 0; i < px.Length; i++) px[i] *= scale;
-        var clip = AudioClip.Create("QuestDayNight_Rain", n, 2, rate / 2, false);
+        var clip = AudioClip.Create("QuestDayNight_Rain", n, 2, rate, false);
         clip.SetData(px, 0);
         return clip;
     }

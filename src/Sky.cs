@@ -249,7 +249,9 @@ namespace QuestDayNight
             Shafts.Hide();
             Tornado.Hide();
             Radar.Hide();
-            // Gives back the level's own sky meshes, skipping any destroyed since.
+            // Gives back the level's own sky meshes, skipping any destroyed since, and has them
+            // searched again as soon as the sky is back on.
+            if (_hidden.Count > 0) _domeCheck1 = Time.unscaledTime;
             foreach (Renderer renderer in _hidden) if (renderer != null) renderer.enabled = true;
             _hidden.Clear();
             // Fog is restored only if KeepFogOff turned it off.
@@ -353,12 +355,12 @@ namespace QuestDayNight
             // The grade quads blend as DstColor × Src + Src × DstColor, which is twice the quad
             // colour times the scene. SetGrade therefore writes half the grade, and one quad can
             // multiply the frame by up to 2. When any channel passes 2, the second quad applies
-            // half of it on top. A grade of 3 becomes 2 from the first quad times 1.5 from the
-            // second, and the most the pair can reach is 4.
+            // half of each channel past 2 on top, and 1 to the rest. A grade of 3 becomes 2 from
+            // the first quad times 1.5 from the second, and the most the pair can reach is 4.
             SetGrade(_gradeA, _grade.R, _grade.G, _grade.B, 2f);
             bool needB = _grade.R > 2f || _grade.G > 2f || _grade.B > 2f;
             if (_gradeBRenderer.enabled != needB) _gradeBRenderer.enabled = needB;
-            if (needB) SetGrade(_gradeB, _grade.R / 2f, _grade.G / 2f, _grade.B / 2f, 2f);
+            if (needB) SetGrade(_gradeB, Math.Max(_grade.R / 2f, 1f), Math.Max(_grade.G / 2f, 1f), Math.Max(_grade.B / 2f, 1f), 2f);
         }
 
         /// <summary>
@@ -573,7 +575,7 @@ namespace QuestDayNight
             // Colours are copied into a new Il2Cpp array on each write.
             _domeMesh.colors32 = new Il2CppStructArray<Color32>(_colors);
 
-            if (Now.Clouds || Now.Rain > 0f)
+            if (Now.Clouds || Now.Rain > 0f || Stormy > 0.01f)
             {
                 for (int i = 0; i < _litColors.Length; i++)
                 {

@@ -67,6 +67,9 @@ public class Jobs : Game
         Assert.Equal(CameraClearFlags.Skybox, camera.clearFlags);
         foreach (string part in new[] { "QuestDayNight_Sky", "QuestDayNight_View", "QuestDayNight_Radar", "QuestDayNight_Shafts", "QuestDayNight_Shadow" })
             Assert.Empty(Active(part));
+        Toggle("Day And Night");
+        Run(0.1f);
+        Assert.False(levelSky.enabled);
     }
 
     [Fact]
@@ -100,7 +103,7 @@ public class Jobs : Game
     }
 
     [Fact]
-    public void Clouds_BakeTheDeckForTheAmountSlideItAndHideWhenOffUnlessRainForcesThem()
+    public void Clouds_BakeTheDeckForTheAmountSlideItAndHideWhenOffUnlessRainOrStormForceThem()
     {
         Set("Cloud Amount", 0.2f);
         Run(0.5f);
@@ -119,6 +122,17 @@ public class Jobs : Game
         Toggle("Rain");
         Run(0.1f);
         Assert.True(lit.enabled);
+
+        // Thunder alone keeps the deck up through the storm, and its colours still follow the hour.
+        Toggle("Rain");
+        Toggle("Thunder");
+        Press("Midnight");
+        Run(0.5f);
+        var night = lit.GetComponent<MeshFilter>()!.sharedMesh.colors32;
+        Press("Noon");
+        Run(0.5f);
+        Assert.True(lit.enabled);
+        Assert.NotEqual(night, lit.GetComponent<MeshFilter>()!.sharedMesh.colors32);
     }
 
     private static float Cover(Material deck) =>
@@ -147,6 +161,7 @@ public class Jobs : Game
         var sound = One("QuestDayNight_Rain").GetComponent<AudioSource>()!;
         var muffle = One("QuestDayNight_Rain").GetComponent<AudioLowPassFilter>()!;
         Assert.True(sound.isPlaying);
+        Assert.Equal(2f, sound.clip.length);
         (float volume, float cutoff) open = (sound.volume, muffle.cutoffFrequency);
         MovePlayer(Level.UnderRoof);
         Run(3f);
