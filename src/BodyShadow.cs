@@ -158,7 +158,7 @@ namespace QuestDayNight
             Avatar avatar = rig != null ? rig.avatar : null;
             // An avatar that threw stays off until the avatar changes; Ensure returns false when
             // the shader is missing.
-            if (darkness <= Lift || avatar == null || Time.unscaledTime < Wait ||
+            if (darkness <= 0.01f || avatar == null || Time.unscaledTime < Wait ||
                 (_broken && avatar == _avatar) || !Ensure())
             { Hide(); return; }
             try
@@ -167,10 +167,10 @@ namespace QuestDayNight
                 { _broken = false; BuildBody(rig, avatar); }
 
                 if (Time.unscaledTime >= _nextItems)
-                { _nextItems = Time.unscaledTime + 0.25f; UpdateItems(rig); }
+                { _nextItems = Time.unscaledTime + ItemsEvery; UpdateItems(rig); }
 
                 Vector3 sun = new(sx, sy, sz);
-                Vector3 middle = Engine.N(headAt) - Vector3.UnitY * RefreshEvery;
+                Vector3 middle = Engine.N(headAt) - Vector3.UnitY * 0.75f;
                 // _origin moves only in steps over 1 m. Within that, Place's center stays put and
                 // its transforms aren't rewritten.
                 if (Vector3.DistanceSquared(middle, _origin) > 1f) _origin = middle;
@@ -429,7 +429,7 @@ namespace QuestDayNight
                 // Fades in as the surface turns toward the sun: zero at facing 0.1, full at 0.3.
                 // At facing 0.2 it is half of darkness.
                 float on = darkness * Math.Clamp((facing - MinFacing) / 0.2f, 0f, 1f);
-                bool show = on > Lift && s.Bones.Count > 0;
+                bool show = on > 0.01f && s.Bones.Count > 0;
                 // A surface just shown holds copies that weren't moved while it was hidden; Fresh
                 // makes Follow set all of them.
                 if (show && !s.Shown) s.Fresh = true;
@@ -451,7 +451,7 @@ namespace QuestDayNight
                 // Shifts axis along the sun until it lies in the surface: slant is the unit
                 // direction in the surface, and reach is how far one unit across the light is
                 // stretched. On a floor with the sun 30° up, facing is 0.5 and reach is 2. This
-                // line is reached only when on > Lift, which needs facing above MinFacing, so the
+                // line is reached only when on > 0.01, which needs facing above MinFacing, so the
                 // division is by more than 0.1.
                 Vector3 slant = axis - sun * (Vector3.Dot(s.Normal, axis) / facing);
                 float reach = slant.Length();

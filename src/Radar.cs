@@ -259,7 +259,7 @@ namespace QuestDayNight
             {
                 int cx = s * Panel + Panel / 2, cy = Top + 128;
                 for (int d = -5; d <= 5; d++) { Set(cx + d, cy, wh); Set(cx, cy + d, wh); }
-                for (int y = Top; y < Top + 256; y++) Set(Panel, y, dim);
+                for (int y = Top; y < Top + Panel; y++) Set(Panel, y, dim);
             }
             Glyphs.Draw(_px, W, H, 4, 28, 1, wh, "REFLECTIVITY");
             Glyphs.Draw(_px, W, H, 260, 28, 1, wh, "VELOCITY");
@@ -272,7 +272,7 @@ namespace QuestDayNight
             Glyphs.Draw(_px, W, H, 6, 5, 2, wh,
                 $"KQDN  0.5 DEG  {d12}:{mm:00} {(hh < 12 ? "AM" : "PM")}");
 
-            for (int y = Top + 256; y < H; y++) for (int x = 0; x < W; x++) Set(x, y, Rgb(16, 16, 20));
+            for (int y = Top + Panel; y < H; y++) for (int x = 0; x < W; x++) Set(x, y, Rgb(16, 16, 20));
             if (!_tornado)
             {
                 Glyphs.Draw(_px, W, H, 6, Top + 264, 2, wh, Math.Max(_storm, _rain) > 0.05f ? "RAIN IN THE AREA" : "CLEAR");
@@ -328,7 +328,7 @@ namespace QuestDayNight
         {
             // At least 24 samples, otherwise about six per pixel of radius, roughly one per pixel
             // of circumference.
-            int n = Math.Max(Top, (int)(r * 6f));
+            int n = Math.Max(24, (int)(r * 6f));
             for (int i = 0; i < n; i++)
             {
                 float t = i * 6.2832f / n;

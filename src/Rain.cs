@@ -386,7 +386,7 @@ internal static partial class Rain
                 if (x < 32)                                                                 // the streak, falling
                 {
                     float across = (x + .5f) / 32f * 2 - 1;
-                    float up = (Y + .5f) / 64f;
+                    float up = (Y + .5f) / Tex;
                     // A Gaussian runs across the left half, fading in over the bottom 12% and out
                     // above 70%.
                     a = MathF.Exp(-across * across * 10) * Engine.Smooth(0, .12f, up) * (1 - Engine.Smooth(.7f, 1, up))
@@ -394,7 +394,7 @@ internal static partial class Rain
                 }
                 else                                                                        // the ring
                 {
-                    float lx = (x - 32 + .5f) / 32f * 2 - 1, ly = (Y + .5f) / 64f * 2 - 1;
+                    float lx = (x - 32 + .5f) / 32f * 2 - 1, ly = (Y + .5f) / Tex * 2 - 1;
                     float dist = MathF.Sqrt(lx * lx + ly * ly);
                     // The ring is brightest at .55 of the radius and zero outside it.
                     a = dist < 1 ? MathF.Exp(-(dist - .55f) * (dist - .55f) * 40) : 0;

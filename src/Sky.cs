@@ -205,8 +205,8 @@ namespace QuestDayNight
             Transform beam = _cam.transform;
             // At a sun height of 0.2 or more the first factor is 1, and at −0.1 or lower it is
             // 0.22. A full storm then takes it to 0.55 of that.
-            float daylight = (0.22f + 0.78f * Math.Clamp((sy + SunSightEvery) / IndoorGrade, 0f, 1f))
-                * (1f - MaxBacklight * Stormy);
+            float daylight = (0.22f + 0.78f * Math.Clamp((sy + 0.1f) / 0.3f, 0f, 1f))
+                * (1f - 0.45f * Stormy);
             Tornado.Tick(head.position, camPos, Engine.N(beam.right), Engine.N(beam.up), Now.Tornado, Now.Rating, daylight);
             Radar.Tick(head.position, Engine.N(beam.forward), Main.RadarOn.Value, Stormy, Rain.Shown, WindNow);
             UpdateBeams(sx, sy, sz);
@@ -226,7 +226,7 @@ namespace QuestDayNight
             // 0.04, reaching full strength at 0.14. Rain or storm take it away.
             float shadow = Main.Shadows.Value
                 ? Mathf.Clamp01(Main.ShadowDarkness.Value) * _sunSeen * _outdoors
-                    * Math.Clamp((sy - 0.04f) / SunSightEvery, 0f, 1f)
+                    * Math.Clamp((sy - 0.04f) / 0.1f, 0f, 1f)
                     * (1f - Math.Max(Rain.Shown, Stormy))
                 : 0f;
             BodyShadow.Tick(sx, sy, sz, shadow, head.position);
@@ -335,7 +335,7 @@ namespace QuestDayNight
             // The day gain blends in as the sun rises from −0.05 to 0.2. Rain or storm take off up
             // to 0.35, a tornado's green cast 0.3, and Storm.Light adds to it.
             float gain = (1f + (_dayGain - 1f) * Math.Clamp((sunHeight + 0.05f) / 0.25f, 0f, 1f))
-                * (1f - _backlight) * (1f - WantedDaylight * Math.Max(Rain.Shown, Stormy) - IndoorGrade * Green)
+                * (1f - _backlight) * (1f - 0.35f * Math.Max(Rain.Shown, Stormy) - 0.3f * Green)
                 * (1f + Storm.Light);
             _grade = new C(
                 GradeOf(look.R, dark, gain),
@@ -374,7 +374,7 @@ namespace QuestDayNight
         {
             // Polled every 0.1 s. Any failure reading the menu counts as closed.
             if (Time.unscaledTime < _nextMenuLook) return _menuOpen;
-            _nextMenuLook = Time.unscaledTime + SunSightEvery;
+            _nextMenuLook = Time.unscaledTime + 0.1f;
             try
             {
                 Il2CppSLZ.Bonelab.UIRig rig = Player.UIRig;
@@ -420,10 +420,10 @@ namespace QuestDayNight
                 const float half = 1.5f;
                 float x = i == 1 ? half : i == 2 ? -half : 0f;
                 float z = i == 3 ? half : i == 4 ? -half : 0f;
-                // The mask -5 clears only bit 2, Unity's Ignore Raycast layer, and triggers are
+                // The default mask clears only bit 2, Unity's Ignore Raycast layer, and triggers are
                 // skipped. The rays start 0.35 m above the head so the player's own head collider
                 // is not hit.
-                if (!Physics.Raycast(new Vector3(head.x + x, head.y + 0.35f, head.z + z), Vector3.up, SkyCeiling, -5, QueryTriggerInteraction.Ignore)) sky++;
+                if (!Physics.Raycast(new Vector3(head.x + x, head.y + 0.35f, head.z + z), Vector3.up, SkyCeiling, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore)) sky++;
             }
             // Moves at most 0.25 per measure and measures come every 0.5 s, so a full
             // indoor-to-outdoor swing takes 2 s.
@@ -460,7 +460,7 @@ namespace QuestDayNight
             // Weighs the constant SH term of red, green and blue by 0.3, 0.59 and 0.11 to give one
             // brightness. This passes _gradeARenderer as the probe-lookup renderer, so it needs
             // BuildView to have run, which Tick ensures before measuring.
-            return Math.Max(0f, IndoorGrade * sh[0, 0] + 0.59f * sh[1, 0] + 0.11f * sh[2, 0]);
+            return Math.Max(0f, 0.3f * sh[0, 0] + 0.59f * sh[1, 0] + 0.11f * sh[2, 0]);
         }
 
         private static void KeepFogOff()
@@ -504,9 +504,9 @@ namespace QuestDayNight
             C cloudAmbient = At(CloudAmbient, sy);
             // Sun glow and cloud silver linings weaken as the sun climbs, going no lower than 0.3
             // and off below a height of −0.2.
-            float facade = sy < -0.2f ? 0f : Math.Clamp(1.15f - sy, IndoorGrade, 1f);
+            float facade = sy < -0.2f ? 0f : Math.Clamp(1.15f - sy, 0.3f, 1f);
             float weather = Math.Max(Rain.Shown, 0.8f * Stormy);
-            float dimming = 1f - MaxBacklight * weather;
+            float dimming = 1f - 0.45f * weather;
 
             for (int i = 0; i < _colors.Length; i++)
             {
@@ -557,7 +557,7 @@ namespace QuestDayNight
                     // peak 0.05 away), and the sky above darkens by up to 0.3 by dy 1/3.
                     float d = dy - 0.03f;
                     float shaft = 1f + 1.1f * Stormy * MathF.Exp(-d * d / 0.0025f);
-                    float dark = 1f - IndoorGrade * Stormy * Math.Clamp(dy * 3f, 0f, 1f);
+                    float dark = 1f - 0.3f * Stormy * Math.Clamp(dy * 3f, 0f, 1f);
                     r *= dark * shaft * (1f - 0.35f * Green);
                     g *= dark * shaft * (1f + 0.05f * Green);
                     b *= dark * shaft * (1f - 0.12f * Green);
@@ -707,7 +707,7 @@ namespace QuestDayNight
             {
                 _scudSlide = (_scudSlide + Time.deltaTime * CloudSpeed * 14f) % 1f;
                 Vector2 offset = default;
-                offset.x = _scudSlide; offset.y = _scudSlide * IndoorGrade;
+                offset.x = _scudSlide; offset.y = _scudSlide * 0.3f;
                 _scudMat.SetTextureOffset("_BaseMap", offset);
                 float scudLight = 0.55f * Stormy * (1f - 0.7f * Storm.Flash);
                 _scudMat.SetColor("_BaseColor", Engine.Rgba(scudLight, scudLight, scudLight * 0.95f, 1f));
@@ -772,7 +772,7 @@ namespace QuestDayNight
                 bool clear = true;
                 // The ray starts 0.3 m out along the sun's line and ignores the player's rig, so
                 // only other things block the sun.
-                foreach (RaycastHit hit in Physics.RaycastAll(head + toSun * 0.3f, toSun, 1000f, -5, QueryTriggerInteraction.Ignore))
+                foreach (RaycastHit hit in Physics.RaycastAll(head + toSun * 0.3f, toSun, 1000f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
                 {
                     if (hit.collider == null) continue;
                     if (rig != null && hit.collider.transform.IsChildOf(rig.transform)) continue;
@@ -793,8 +793,8 @@ namespace QuestDayNight
             // 0.3 of their strength with the sun hidden, at least a quarter of it whatever the
             // cloud, and none in rain or storm.
             float shafts = Main.Flare.Value && sy > -0.04f
-                ? Mathf.Clamp(Main.FlareStrength.Value, 0.25f, 3f) * Math.Clamp((sy + 0.04f) / SunSightEvery, 0f, 1f)
-                * (0.2f + 0.8f * Math.Clamp(1f - sy / 0.5f, 0f, 1f)) * (IndoorGrade + 0.7f * _sunSeen)
+                ? Mathf.Clamp(Main.FlareStrength.Value, 0.25f, 3f) * Math.Clamp((sy + 0.04f) / 0.1f, 0f, 1f)
+                * (0.2f + 0.8f * Math.Clamp(1f - sy / 0.5f, 0f, 1f)) * (0.3f + 0.7f * _sunSeen)
                 * (0.25f + 0.75f * hide) * (1f - Math.Max(Rain.Shown, Stormy))
                 : 0f;
             bool on = shafts > 0.01f;
@@ -906,7 +906,7 @@ namespace QuestDayNight
             {
                 Vector3 forward = _cam.transform.forward;
                 float facing = Math.Clamp((forward.x * sx + forward.y * sy + forward.z * sz - 0.55f) / 0.42f, 0f, 1f);
-                wanted = _sunSeen * facing * facing * (3f - 2f * facing) * Math.Clamp((sy + 0.05f) / SunSightEvery, 0f, 1f);
+                wanted = _sunSeen * facing * facing * (3f - 2f * facing) * Math.Clamp((sy + 0.05f) / 0.1f, 0f, 1f);
             }
             _flareShown = Mathf.MoveTowards(_flareShown, wanted, Time.unscaledDeltaTime * 4f);
             float strength = _flareShown * Mathf.Clamp(Main.FlareStrength.Value, 0.25f, 3f);
@@ -1091,7 +1091,7 @@ namespace QuestDayNight
             RigManager heldByPlayer = Player.RigManager;
             float nearest = float.MaxValue, ground = 0f;
             int layer = 0;
-            foreach (RaycastHit hit in Physics.RaycastAll(head, Vector3.down, 100f, -5, QueryTriggerInteraction.Ignore))
+            foreach (RaycastHit hit in Physics.RaycastAll(head, Vector3.down, 100f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
             {
                 if (hit.distance >= nearest || hit.collider == null) continue;
                 if (heldByPlayer != null && hit.collider.transform.IsChildOf(heldByPlayer.transform)) continue;
@@ -1102,7 +1102,7 @@ namespace QuestDayNight
             if (nearest == float.MaxValue) return false;
             // Drops the floor 0.3 m below the lowest nearby map geometry so it never shows through
             // real floors.
-            ground = LowestMapPoint(head, ground) - IndoorGrade;
+            ground = LowestMapPoint(head, ground) - 0.3f;
             _sandbox = new GameObject("QuestDayNight_Sandbox");
             // Takes the layer of the ground found, so the floor collides with whatever that ground
             // does.
@@ -1706,8 +1706,8 @@ namespace QuestDayNight
                 float t = i * 6.2832f / rows;
                 // Sums three sines for uneven curtains, then maps them through 0.3 to 0.8 into a
                 // strength from 0.25 to 1.
-                float arm = 0.5f + IndoorGrade * MathF.Sin(t * 3f + phase0) + 0.2f * MathF.Sin(t * 7f + phase1) + 0.15f * MathF.Sin(t * 13f + phase2);
-                arm = 0.25f + 0.75f * Engine.Smooth(IndoorGrade, 0.8f, arm);
+                float arm = 0.5f + 0.3f * MathF.Sin(t * 3f + phase0) + 0.2f * MathF.Sin(t * 7f + phase1) + 0.15f * MathF.Sin(t * 13f + phase2);
+                arm = 0.25f + 0.75f * Engine.Smooth(0.3f, 0.8f, arm);
                 for (int j = 0; j < heights.Length; j++)
                 {
                     int index = i * heights.Length + j;
@@ -1743,7 +1743,7 @@ namespace QuestDayNight
                     // Each column is a random value smoothed with its wrapped neighbours, which
                     // gives vertical streaks.
                     float arm = 0.25f * feed[(x + 63) % 64] + 0.5f * feed[x] + 0.25f * feed[(x + 1) % 64];
-                    float level = WantedDaylight + 0.55f * arm * (0.75f + 0.25f * MathF.Sin(y * 0.2f + x));
+                    float level = 0.35f + 0.55f * arm * (0.75f + 0.25f * MathF.Sin(y * 0.2f + x));
                     pixels[y * 64 + x].rgba = Engine.White((int)(Math.Clamp(level, 0f, 1f) * 255f));
                 }
             }
@@ -1758,8 +1758,8 @@ namespace QuestDayNight
             for (int i = 0; i < pixels.Length; i++)
             {
                 // Keeps cloud above 0.5, full by 0.8, squared and capped at 0.45.
-                float streak = Math.Clamp((cloud[i] - 0.5f) / IndoorGrade, 0f, 1f);
-                byte v = Byte(streak * streak * MaxBacklight);
+                float streak = Math.Clamp((cloud[i] - 0.5f) / 0.3f, 0f, 1f);
+                byte v = Byte(streak * streak * 0.45f);
                 pixels[i] = new Color32(v, v, v, 255);
             }
             Texture2D texture = new Texture2D(TexSize, TexSize, TextureFormat.RGBA32, true);
@@ -1782,7 +1782,7 @@ namespace QuestDayNight
                     int i = y * 96 + x;
                     float noise = Math.Clamp((cloud[i] - 0.38f) / 0.22f, 0f, 1f);
                     // Ranges from 0.45 to 1, so the disc never goes dark.
-                    byte v = Byte(MaxBacklight + 0.55f * noise);
+                    byte v = Byte(0.45f + 0.55f * noise);
                     pixels[i] = new Color32(v, v, v, 255);
                 }
             }
@@ -1801,11 +1801,10 @@ namespace QuestDayNight
         {
             if (_bytes == null)
             {
-                _bytes = new byte[TexSize];
-                for (int i = 0; i < TexSize; i++) _bytes[i] = (byte)(255f * Shade(i / 255f) + 0.5f);
+                _bytes = new byte[256];
+                for (int i = 0; i < 256; i++) _bytes[i] = (byte)(255f * Shade(i / 255f) + 0.5f);
             }
-            // The table has TexSize entries and is indexed 0 to 255, so TexSize must stay at least
-            // 256. The curve is fixed by the colour space seen on the first call.
+            // The curve is fixed by the colour space seen on the first call.
             return _bytes[(int)(Math.Clamp(linear, 0f, 1f) * 255f + 0.5f)];
         }
     }

@@ -286,9 +286,8 @@ namespace QuestDayNight
 
             for (int q = 0; q <= Rings; q++)
             {
-                // 24 must equal Rings so t runs 0 to 1 from foot to cloud base. It must follow
-                // Rings if that changes.
-                float t = q / 24f;
+                // t runs 0 to 1 from foot to cloud base.
+                float t = q / (float)Rings;
                 float y = foot.Y + t * CloudBase;
                 // Radius goes from FootR to TopR along t^widen. Rating 1: 1.3 to 7 m with widen
                 // 3.2 gives about 1.9 m halfway up.
