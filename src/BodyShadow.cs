@@ -567,11 +567,11 @@ namespace QuestDayNight
             foreach (SkinnedMeshRenderer mr in avatar.GetComponentsInChildren<SkinnedMeshRenderer>(false))
             {
                 if (mr == null || mr.sharedMesh == null) continue;
-                var rig0 = mr.bones;
-                if (rig0 == null || rig0.Length == 0 ||
+                var bones = mr.bones;
+                if (bones == null || bones.Length == 0 ||
                     Mats(mr.sharedMaterials, mr.sharedMesh.subMeshCount, null) == null) continue;
-                meshes.Add((mr, rig0, mr.sharedMaterials));
-                foreach (Transform bone in rig0)
+                meshes.Add((mr, bones, mr.sharedMaterials));
+                foreach (Transform bone in bones)
                 {
                     // Bones shared by several meshes get one copy; map turns an instance ID into
                     // its index in _bones.
@@ -592,11 +592,11 @@ namespace QuestDayNight
                     mine.SetParent(s.Inner, false); mine.localScale = bone.lossyScale;
                     s.Bones.Add(mine); s.BoneP.Add(Engine.Ptr(mine));
                 }
-                foreach (var (mr, rig0, materials) in meshes)
+                foreach (var (mr, bones, materials) in meshes)
                 {
-                    var mine = new Il2CppReferenceArray<Transform>(rig0.Length);
-                    for (int i = 0; i < rig0.Length; i++)
-                        mine[i] = rig0[i] != null ? s.Bones[map[rig0[i].GetInstanceID()]] : s.Anchor;
+                    var mine = new Il2CppReferenceArray<Transform>(bones.Length);
+                    for (int i = 0; i < bones.Length; i++)
+                        mine[i] = bones[i] != null ? s.Bones[map[bones[i].GetInstanceID()]] : s.Anchor;
                     GameObject go = new GameObject("Skin");
                     go.transform.SetParent(s.Root.transform, false);
                     SkinnedMeshRenderer skin = go.AddComponent<SkinnedMeshRenderer>();

@@ -39,7 +39,7 @@ internal static class Engine
 
     // Offset of the object's cached native pointer (m_CachedPtr), read from the runtime
     // rather than assumed.
-    private static int _alive;
+    private static int _cachedPtrOffset;
 
     // Set up once; later calls return at once.
     private static bool _tried;
@@ -69,16 +69,16 @@ internal static class Engine
             _active = Find<GetFlag>("UnityEngine.GameObject::get_activeInHierarchy");
 
             // Where an object's native pointer lives, counted in from the front of the
-            // object: see the note on _alive where it is declared.
+            // object: see the note on _cachedPtrOffset where it is declared.
             var cached = Il2CppInterop.Runtime.IL2CPP.GetIl2CppField(
                 Il2CppInterop.Runtime.Il2CppClassPointerStore<UnityEngine.Object>.NativeClassPtr, "m_CachedPtr");
-            _alive = cached != IntPtr.Zero ? (int)Il2CppInterop.Runtime.IL2CPP.il2cpp_field_get_offset(cached) : 0;
+            _cachedPtrOffset = cached != IntPtr.Zero ? (int)Il2CppInterop.Runtime.IL2CPP.il2cpp_field_get_offset(cached) : 0;
 
-            // _alive stays 0 when the field is not found, and anything under 8 fails here, so a
-            // missing field turns the direct calls off. Any call the engine lacks does the same.
+            // _cachedPtrOffset stays 0 when the field is not found, and anything under 8 fails here,
+            // so a missing field turns the direct calls off. Any call the engine lacks does the same.
             bool ok = _position != null && _rotation != null && _lossyScale != null &&
                       _setPosition != null && _setLocalScale != null && _setLocalRotation != null &&
-                      _setLocal != null && _setWorld != null && _active != null && _alive >= 8;
+                      _setLocal != null && _setWorld != null && _active != null && _cachedPtrOffset >= 8;
             if (ok)
             {
                 // Against a transform no one else can see or touch: the pointer has to be
@@ -122,9 +122,9 @@ internal static class Engine
 
     private static unsafe bool Alive(nint p)
     {
-        // Reads the cached native pointer inside the wrapper's memory at offset _alive. Nonzero
-        // means the engine object still exists, and a zero p counts as dead.
-        nint v = p == IntPtr.Zero ? IntPtr.Zero : *(nint*)((byte*)p + _alive);
+        // Reads the cached native pointer inside the wrapper's memory at offset _cachedPtrOffset.
+        // Nonzero means the engine object still exists, and a zero p counts as dead.
+        nint v = p == IntPtr.Zero ? IntPtr.Zero : *(nint*)((byte*)p + _cachedPtrOffset);
         return p != IntPtr.Zero && v != IntPtr.Zero;
     }
 

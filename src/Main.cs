@@ -118,14 +118,14 @@ public class Main : MelonMod
             });
         page.CreateFunction("Lightning Strike Now", new Color(0.85f, 0.85f, 1f), Storm.Strike);
 
-        var storm2 = new Color(0.55f, 0.85f, 0.6f);
-        page.CreateBool("Tornado", storm2, TornadoOn.Value, v => { TornadoOn.Value = v; Save(); });
-        page.CreateEnum("Tornado Rating", storm2,
+        var tornado = new Color(0.55f, 0.85f, 0.6f);
+        page.CreateBool("Tornado", tornado, TornadoOn.Value, v => { TornadoOn.Value = v; Save(); });
+        page.CreateEnum("Tornado Rating", tornado,
             (Rating)Math.Clamp(TornadoRating.Value, 1, 5), v => { TornadoRating.Value = Convert.ToInt32(v); Save(); });
-        page.CreateBool("Tornado Can Lift You", storm2, TornadoLifts.Value,
+        page.CreateBool("Tornado Can Lift You", tornado, TornadoLifts.Value,
             v => { TornadoLifts.Value = v; Save(); });
         page.CreateFunction("Tornado Toward Me", new Color(1f, 0.55f, 0.45f), Tornado.Toward);
-        page.CreateBool("Radar Screen", storm2, RadarOn.Value, v => { RadarOn.Value = v; Save(); });
+        page.CreateBool("Radar Screen", tornado, RadarOn.Value, v => { RadarOn.Value = v; Save(); });
 
         page.CreateFloat("Night Darkness", Color.white, NightDarkness.Value, 0.1f, 0f, 1f, v =>
         {

@@ -205,8 +205,8 @@ internal static class Storm
             float d = _distance * (0.7f + 0.7f * R());
             Bolt(side, Math.Clamp(MathF.Atan2(CloudBase, d), 0.14f, 1.1f), width * (0.45f + 0.3f * R()), 0.45f + 0.4f * R(), 1);
         }
-        int stays = _rng.Next(3);
-        for (int i = 0; i < stays; i++)
+        int sideways = _rng.Next(3);
+        for (int i = 0; i < sideways; i++)
         {
             float side = (R() * 2 - 1) * 0.6f;
             float e = top * (0.85f + 0.2f * R());
@@ -288,7 +288,7 @@ internal static class Storm
 
     private static void Strand(List<(float s, float e)> path, float width, float bright, bool taper)
     {
-        Vector3 eye = new(-_dir.Z, 0, _dir.X);
+        Vector3 across = new(-_dir.Z, 0, _dir.X);
         // Three additive passes: a dim purple halo 9× wide, a 3× middle band, and a white core.
         for (int pass = 0; pass < 3; pass++)
         {
@@ -309,7 +309,7 @@ internal static class Storm
                 Vector3 normal = Vector3.Cross(at, fwd);
                 // If the point and its direction are nearly parallel, the horizontal perpendicular
                 // is used instead.
-                normal = normal.LengthSquared() > 1e-12f ? Vector3.Normalize(normal) : eye;
+                normal = normal.LengthSquared() > 1e-12f ? Vector3.Normalize(normal) : across;
                 // A tapered strand narrows to 45% of its width at the end.
                 float wh = w * (taper ? 1 - 0.55f * i / Math.Max(1, path.Count - 1) : 1);
                 _v.Add(Engine.U(Vector3.Normalize(at - normal * wh) * 0.98f));
@@ -330,9 +330,9 @@ internal static class Storm
 
     private static void MakeClip(int kind)
     {
-        // cloud adds crack bursts at 0, 0.11 and 0.27 s. A higher low smooths the output more, so
+        // crack sets the bursts at 0, 0.11 and 0.27 s. A higher low smooths the output more, so
         // kind 2 is the most muffled.
-        float cloud = kind == 0 ? 1f : kind == 1 ? 0.3f : 0f;
+        float crack = kind == 0 ? 1f : kind == 1 ? 0.3f : 0f;
         float low = kind == 0 ? 0.05f : kind == 1 ? 0.55f : 0.85f;
         float seconds = kind == 0 ? 6f : 8f;
         int n = (int)(Rate * seconds);
@@ -340,11 +340,11 @@ internal static class Storm
         // A fixed seed per kind makes each clip identical on every run.
         var rng = new System.Random(900 + kind);
         float Rand() => (float)rng.NextDouble();
-        int env = 4 + rng.Next(4);
+        int swells = 4 + rng.Next(4);
         // One envelope value per 64 samples. The two extra entries keep envelope[k + 1] in range
         // at the last sample.
         var envelope = new float[n / 64 + 2];
-        for (int i = 0; i < env; i++)
+        for (int i = 0; i < swells; i++)
         {
             float start = (kind == 0 ? 0.05f : 0.3f) + Rand() * seconds * 0.45f;
             float size = 0.35f + 0.65f * Rand();
@@ -357,23 +357,23 @@ internal static class Storm
             }
         }
         // Starting peak above zero avoids dividing by zero on silence.
-        float low2 = 0, out2 = 0, peak = 0.001f;
+        float rumble = 0, smoothed = 0, peak = 0.001f;
         for (int i = 0; i < n; i++)
         {
             float t = i / (float)Rate;
             float hiss = Rand() * 2 - 1;
             // Low-passed noise gives the rumble body.
-            low2 = low2 * 0.996f + hiss * 0.06f;
+            rumble = rumble * 0.996f + hiss * 0.06f;
             int k = i / 64;
             float f = envelope[k] + (envelope[k + 1] - envelope[k]) * (i % 64) / 64f;
-            float x = low2 * f * 2.2f;
-            if (cloud > 0 && t < 0.7f)
-                x += cloud * hiss * (MathF.Exp(-t / 0.05f)
+            float x = rumble * f * 2.2f;
+            if (crack > 0 && t < 0.7f)
+                x += crack * hiss * (MathF.Exp(-t / 0.05f)
                     + (t > 0.11f ? 0.55f * MathF.Exp(-(t - 0.11f) / 0.04f) : 0)
                     + (t > 0.27f ? 0.35f * MathF.Exp(-(t - 0.27f) / 0.07f) : 0));
-            out2 += (x - out2) * (1 - low);
+            smoothed += (x - smoothed) * (1 - low);
             // Fades the last 0.6 s to zero so the clip ends without a click.
-            data[i] = out2 * Math.Clamp((seconds - t) / 0.6f, 0f, 1f);
+            data[i] = smoothed * Math.Clamp((seconds - t) / 0.6f, 0f, 1f);
             peak = Math.Max(peak, Math.Abs(data[i]));
         }
         for (int i = 0; i < n; i++) data[i] *= 0.95f / peak;
@@ -479,9 +479,9 @@ internal static class Storm
         {
             for (int i = 0; i < 24; i++)
             {
-                int inner = 1 + (ring - 1) * 24 + i, out2 = 1 + (ring - 1) * 24 + (i + 1) % 24;
-                t.Add(inner); t.Add(inner + 24); t.Add(out2);
-                t.Add(out2); t.Add(inner + 24); t.Add(out2 + 24);
+                int inner = 1 + (ring - 1) * 24 + i, next = 1 + (ring - 1) * 24 + (i + 1) % 24;
+                t.Add(inner); t.Add(inner + 24); t.Add(next);
+                t.Add(next); t.Add(inner + 24); t.Add(next + 24);
             }
         }
         var mesh = new Mesh

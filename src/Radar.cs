@@ -283,16 +283,16 @@ namespace QuestDayNight
             float scale = 128f / _range;
             int ex = 128 + (int)(_tx * scale), ez = Top + 128 - (int)(_tz * scale);
             // Warning polygon from the tornado, widening along its motion.
-            float L = _speed * 120f;
+            float reach = _speed * 120f;
             // Corners in along-track and cross-track units: 0.6 x size wide behind the tornado,
-            // widening to 1.6 x size at L ahead.
-            var poly = new[] { (-0.3f * _size, -0.3f * _size), (L, -0.8f * _size), (L, 0.8f * _size), (-0.3f * _size, 0.3f * _size) };
+            // widening to 1.6 x size at reach ahead.
+            var poly = new[] { (-0.3f * _size, -0.3f * _size), (reach, -0.8f * _size), (reach, 0.8f * _size), (-0.3f * _size, 0.3f * _size) };
             for (int i = 0; i < 4; i++)
             {
                 var (ax, az) = poly[i]; var (bx, bz) = poly[(i + 1) % 4];
                 Line(Px(ax, az, scale), Py(ax, az, scale), Px(bx, bz, scale), Py(bx, bz, scale), red, 0, Panel);
             }
-            Line(ex, ez, Px(L, 0, scale), Py(L, 0, scale), wh, 0, Panel, true);
+            Line(ex, ez, Px(reach, 0, scale), Py(reach, 0, scale), wh, 0, Panel, true);
             // Marks the tornado with a small downward triangle, its tip one pixel below the
             // tornado position.
             for (int d = -4; d <= 4; d++) for (int y = 0; y <= 4 - Math.Abs(d); y++) Set(ex + d, ez - 3 + y, red);
@@ -443,8 +443,8 @@ namespace QuestDayNight
                             if (((bits >> (4 - column)) & 1) == 0) continue;
                             for (int sy = 0; sy < scale; sy++) for (int sx = 0; sx < scale; sx++)
                             {
-                                int px2 = x + column * scale + sx, py = y + row * scale + sy;
-                                if (px2 >= 0 && py >= 0 && px2 < w && py < h) px[(h - 1 - py) * w + px2] = c;
+                                int gx = x + column * scale + sx, gy = y + row * scale + sy;
+                                if (gx >= 0 && gy >= 0 && gx < w && gy < h) px[(h - 1 - gy) * w + gx] = c;
                             }
                         }
                     }

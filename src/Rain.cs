@@ -133,7 +133,6 @@ internal static partial class Rain
 
         // As many drops live as the rain is strong.
         int live = (int)(MaxDrops * Shown);
-        int q;
         for (int i = 0; i < MaxDrops; i++)
         {
             if (_live[i])
@@ -159,13 +158,13 @@ internal static partial class Rain
         }
 
         // Each splash a flat square on the ground that spreads and fades.
-        q = MaxDrops * 4;
-        for (int q0 = 0; q0 < MaxSplashes; q0++)
+        int firstSplash = MaxDrops * 4;
+        for (int s = 0; s < MaxSplashes; s++)
         {
-            float age = now - _born[q0];
+            float age = now - _born[s];
             unsafe
             {
-                UnityEngine.Vector3* p = _vp + q + q0 * 4; Color32* cq = _cp + q + q0 * 4;
+                UnityEngine.Vector3* p = _vp + firstSplash + s * 4; Color32* cq = _cp + firstSplash + s * 4;
                 if (age < 0 || age >= SplashLife)
                 {
                     // A splash is cleared only while still visible, so an idle one costs just this
@@ -176,7 +175,7 @@ internal static partial class Rain
                 // The square's half-width grows from 2 cm to about 7.4 cm over its 0.18 s life,
                 // while its alpha falls from 110 to 0.
                 float hw = .02f + .30f * age;
-                float cxp = _sx[q0], cyp = _sy[q0], czp = _sz[q0];
+                float cxp = _sx[s], cyp = _sy[s], czp = _sz[s];
                 Engine.Put(p, cxp - hw, cyp, czp - hw); Engine.Put(p + 1, cxp + hw, cyp, czp - hw);
                 
                 Engine.Put(p + 2, cxp + hw, cyp, czp + hw); Engine.Put(p + 3, cxp - hw, cyp, czp + hw);
@@ -223,9 +222,9 @@ internal static partial class Rain
     /// <summary>One drop: a head and a tail trailing it up against where it came from.</summary>
     static unsafe void Draw(int i, Vector3 eye, Vector3 along)
     {
-        Vector3 p = new(_x[i], _y[i], _z[i]), E = eye - p;
-        Vector3 side = Vector3.Cross(along, E);
-        float d = MathF.Sqrt(E.X * E.X + E.Z * E.Z) + .001f;
+        Vector3 p = new(_x[i], _y[i], _z[i]), toEye = eye - p;
+        Vector3 side = Vector3.Cross(along, toEye);
+        float d = MathF.Sqrt(toEye.X * toEye.X + toEye.Z * toEye.Z) + .001f;
         // The width grows with horizontal distance as .004 + .0018 d in all, about 2.2 cm at 10 m.
         // When the view runs along the fall the cross product vanishes, and a fixed half-width
         // stands in.
@@ -329,11 +328,11 @@ internal static partial class Rain
             float along = (-MathF.Sin(yaw) * wind.X + MathF.Cos(yaw) * wind.Z) / Fall;
             for (int b = 0; b < 4; b++)
             {
-                float Y = WallHeight[b] / WallTile;
+                float v = WallHeight[b] / WallTile;
                 // Shifting u in proportion to height leans the streaks by the wind's share across
                 // the surface.
-                _wallUv![s * 4 + b].x = s / (float)WallSides * cycles + Y * along;
-                _wallUv[s * 4 + b].y = Y;
+                _wallUv![s * 4 + b].x = s / (float)WallSides * cycles + v * along;
+                _wallUv[s * 4 + b].y = v;
             }
         }
         _wallMesh!.uv = _wallUv;
@@ -379,14 +378,14 @@ internal static partial class Rain
     static Texture2D Picture()
     {
         var px = new Color32[Tex * Tex];
-        for (int Y = 0; Y < Tex; Y++)
+        for (int y = 0; y < Tex; y++)
             for (int x = 0; x < Tex; x++)
             {
                 float a;
                 if (x < 32)                                                                 // the streak, falling
                 {
                     float across = (x + .5f) / 32f * 2 - 1;
-                    float up = (Y + .5f) / Tex;
+                    float up = (y + .5f) / Tex;
                     // A Gaussian runs across the left half, fading in over the bottom 12% and out
                     // above 70%.
                     a = MathF.Exp(-across * across * 10) * Engine.Smooth(0, .12f, up) * (1 - Engine.Smooth(.7f, 1, up))
@@ -394,12 +393,12 @@ internal static partial class Rain
                 }
                 else                                                                        // the ring
                 {
-                    float lx = (x - 32 + .5f) / 32f * 2 - 1, ly = (Y + .5f) / Tex * 2 - 1;
+                    float lx = (x - 32 + .5f) / 32f * 2 - 1, ly = (y + .5f) / Tex * 2 - 1;
                     float dist = MathF.Sqrt(lx * lx + ly * ly);
                     // The ring is brightest at .55 of the radius and zero outside it.
                     a = dist < 1 ? MathF.Exp(-(dist - .55f) * (dist - .55f) * 40) : 0;
                 }
-                px[Y * Tex + x].rgba = Engine.White((int)(Math.Clamp(a, 0, 1) * 255));
+                px[y * Tex + x].rgba = Engine.White((int)(Math.Clamp(a, 0, 1) * 255));
             }
         return Texture(px, Tex, Tex, TextureWrapMode.Clamp);
     }
@@ -418,12 +417,12 @@ internal static partial class Rain
             {
                 float t = (float)i / len;
                 float k = strength * Engine.Smooth(0, .2f, t) * (1 - Engine.Smooth(.7f, 1, t));
-                int Y = (rise + i) % H;
+                int y = (rise + i) % H;
                 for (int side = -1; side <= 1; side++)  // the line and its two flanks
                 {
                     // Wrapping x and y keeps streaks continuous across the tile's edges to match
                     // Repeat. Max lets crossing streaks overlap without adding past full.
-                    int p = Y * W + (x + side + W) % W;
+                    int p = y * W + (x + side + W) % W;
                     a[p] = Math.Max(a[p], k * (side == 0 ? 1 : .35f));
                 }
             }
@@ -449,12 +448,12 @@ internal static partial class Rain
         const int rate = 44100, n = rate * 2;                       // the loop's length in samples
         // Each channel runs an eighth of a second past the loop, and that tail feeds the
         // cross-fade at the start.
-        var a = new[] { new float[n + rate / 8], new float[n + rate / 8] };
+        var channels = new[] { new float[n + rate / 8], new float[n + rate / 8] };
         var rng = new Random(7);
-        foreach (float[] ch in a)
+        foreach (float[] ch in channels)
         {
             float r = 0, s = 0, t = 0;                          // the bed: three leaky integrators of the noise
-            float d1 = 0, d2 = 0, x1 = 0; // a leaky differentiator, and the crackle's envelope
+            float d1 = 0, d2 = 0, crackle = 0; // a leaky differentiator, and the crackle's envelope
             for (int i = 0; i < ch.Length; i++)
             {
                 float w = (float)rng.NextDouble() * 2 - 1;
@@ -466,37 +465,37 @@ internal static partial class Rain
                 d2 = .6f * (d2 + w - d1);                       // up the spectrum ourselves
                 d1 = w;
                 // This averages about 520 crackles a second, each decaying by .93 a sample.
-                if (rng.NextDouble() < 520.0 / rate) x1 = .12f + .4f * (float)rng.NextDouble();
-                x1 *= .93f;
+                if (rng.NextDouble() < 520.0 / rate) crackle = .12f + .4f * (float)rng.NextDouble();
+                crackle *= .93f;
 
-                ch[i] = low * .55f + d2 * .22f + x1 * w;
+                ch[i] = low * .55f + d2 * .22f + crackle * w;
             }
         }
-        var px = new float[n * 2];
+        var samples = new float[n * 2];
         const int blend = rate / 8;
         // Starting above zero keeps the scale from dividing by zero.
-        float heat = .001f;
+        float peak = .001f;
         for (int i = 0; i < n; i++)
             for (int ch = 0; ch < 2; ch++)
             {
-                float[] x = a[ch];
-                float v = x[i];
+                float[] channel = channels[ch];
+                float v = channel[i];
                 if (i < blend)  // the loop's seam, cross-faded with the samples past its end
                 {
                     float k = i / (float)blend;
                     // At the first sample the seam takes the sample just past the loop's end,
                     // which follows the loop's last sample with no jump, so the wrap from end back
                     // to start stays continuous. The blend lasts rate / 8 = 5512 samples.
-                    v = v * k + x[n + i] * (1 - k);
+                    v = v * k + channel[n + i] * (1 - k);
                 }
-                px[i * 2 + ch] = v;
-                heat = Math.Max(heat, Math.Abs(v));
+                samples[i * 2 + ch] = v;
+                peak = Math.Max(peak, Math.Abs(v));
             }
         // This normalises the peak to .6.
-        float scale = .6f / heat;
-        for (int i = 0; i < px.Length; i++) px[i] *= scale;
+        float scale = .6f / peak;
+        for (int i = 0; i < samples.Length; i++) samples[i] *= scale;
         var clip = AudioClip.Create("QuestDayNight_Rain", n, 2, rate, false);
-        clip.SetData(px, 0);
+        clip.SetData(samples, 0);
         return clip;
     }
 }

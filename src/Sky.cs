@@ -17,7 +17,7 @@ namespace QuestDayNight
         private const float CirrusSpeed = 0.0015f;
         private const float RecolorEvery = 0.12f;
         private const float MeasureEvery = 0.5f;
-        private const float Relief = 0.07f;
+        private const float ShaftStrength = 0.07f;
         private const float WantedDaylight = 0.35f;
         private const float MaxDayGain = 4f;
         private const float IndoorGrade = 0.3f;
@@ -219,7 +219,7 @@ namespace QuestDayNight
                 : 0f;
             C sun = At(SunColor, sy);
             Shafts.Tick(head.position, camPos, new System.Numerics.Vector3(sx, sy, sz),
-                Relief * wanted, Engine.Rgba(sun.R, sun.G, sun.B, 1f));
+                ShaftStrength * wanted, Engine.Rgba(sun.R, sun.G, sun.B, 1f));
             UpdateCurtains(daylight, dt);
             LightningGlow();
             // The body shadow needs a clear line to the sun, open sky overhead and a sun above
@@ -318,14 +318,14 @@ namespace QuestDayNight
 
         private static void UpdateBacklight(float sx, float sy, float sz)
         {
-            Vector3 toCamera = _cam.transform.forward;
-            float facing = toCamera.x * sx + toCamera.y * sy + toCamera.z * sz;
+            Vector3 forward = _cam.transform.forward;
+            float facing = forward.x * sx + forward.y * sy + forward.z * sz;
             // Ramps from looking 0.4 toward the sun to fully at 0.95.
-            float sideways = Math.Clamp((facing - 0.4f) / 0.55f, 0f, 1f);
+            float toward = Math.Clamp((facing - 0.4f) / 0.55f, 0f, 1f);
             // Backlight is strongest with the sun on the horizon, gone above a height of 0.5 and
             // off below −0.05. It moves 0.8 a second toward at most 0.45.
-            float overhead = sy < -0.05f ? 0f : Math.Clamp(1f - sy / 0.5f, 0f, 1f);
-            _backlight = Mathf.MoveTowards(_backlight, sideways * overhead * _outdoors * MaxBacklight, Time.unscaledDeltaTime * 0.8f);
+            float low = sy < -0.05f ? 0f : Math.Clamp(1f - sy / 0.5f, 0f, 1f);
+            _backlight = Mathf.MoveTowards(_backlight, toward * low * _outdoors * MaxBacklight, Time.unscaledDeltaTime * 0.8f);
         }
 
         private static void UpdateGrade(float sunHeight)
@@ -504,7 +504,7 @@ namespace QuestDayNight
             C cloudAmbient = At(CloudAmbient, sy);
             // Sun glow and cloud silver linings weaken as the sun climbs, going no lower than 0.3
             // and off below a height of −0.2.
-            float facade = sy < -0.2f ? 0f : Math.Clamp(1.15f - sy, 0.3f, 1f);
+            float sunGlow = sy < -0.2f ? 0f : Math.Clamp(1.15f - sy, 0.3f, 1f);
             float weather = Math.Max(Rain.Shown, 0.8f * Stormy);
             float dimming = 1f - 0.45f * weather;
 
@@ -537,7 +537,7 @@ namespace QuestDayNight
                 {
                     // The glow around the sun falls with the cube of the facing and fades out in
                     // bad weather.
-                    float flare = 0.22f * toward * toward * toward * facade * (1f - weather);
+                    float flare = 0.22f * toward * toward * toward * sunGlow * (1f - weather);
                     r += sun.R * flare;
                     g += sun.G * flare;
                     b += sun.B * flare;
@@ -582,7 +582,7 @@ namespace QuestDayNight
                     float against = _capDirs[i * 3] * sx + _capDirs[i * 3 + 1] * sy + _capDirs[i * 3 + 2] * sz;
                     // Three terms: a soft wash, a broader lit side and a tight silver edge toward
                     // the sun. Facing the sun fully gives 1.6 before the glow and weather factors.
-                    float lit = against > 0 ? (0.15f * against + 0.55f * against * against * against * against + 0.9f * MathF.Pow(against, 16f)) * facade * (1f - 0.85f * weather) : 0f;
+                    float lit = against > 0 ? (0.15f * against + 0.55f * against * against * against * against + 0.9f * MathF.Pow(against, 16f)) * sunGlow * (1f - 0.85f * weather) : 0f;
                     float edge = _capFade[i];
                     _litColors[i].r = ToByte(Linear(cloudAmbient.R * dimming + sun.R * lit) * edge / Math.Max(_grade.R, 0.02f));
                     _litColors[i].g = ToByte(Linear(cloudAmbient.G * dimming + sun.G * lit) * edge / Math.Max(_grade.G, 0.02f));
@@ -787,15 +787,15 @@ namespace QuestDayNight
 
         private static void UpdateBeams(float sx, float sy, float sz)
         {
-            float clarity = Now.Clouds ? Mathf.Clamp01(Now.CloudAmount) : 0f;
-            float hide = Engine.Smooth(0.1f, 0.45f, clarity) * (1f - Engine.Smooth(0.75f, 1f, clarity));
+            float cloud = Now.Clouds ? Mathf.Clamp01(Now.CloudAmount) : 0f;
+            float broken = Engine.Smooth(0.1f, 0.45f, cloud) * (1f - Engine.Smooth(0.75f, 1f, cloud));
             // Shafts fade in as the sun rises from −0.04 to 0.06 and are strongest low. They keep
             // 0.3 of their strength with the sun hidden, at least a quarter of it whatever the
             // cloud, and none in rain or storm.
             float shafts = Main.Flare.Value && sy > -0.04f
                 ? Mathf.Clamp(Main.FlareStrength.Value, 0.25f, 3f) * Math.Clamp((sy + 0.04f) / 0.1f, 0f, 1f)
                 * (0.2f + 0.8f * Math.Clamp(1f - sy / 0.5f, 0f, 1f)) * (0.3f + 0.7f * _sunSeen)
-                * (0.25f + 0.75f * hide) * (1f - Math.Max(Rain.Shown, Stormy))
+                * (0.25f + 0.75f * broken) * (1f - Math.Max(Rain.Shown, Stormy))
                 : 0f;
             bool on = shafts > 0.01f;
             if (_beamsOn != on)
@@ -821,9 +821,9 @@ namespace QuestDayNight
             float wax = 0.5f + 0.5f * MathF.Sin(Time.time * 0.05f);
             float first = 0.2f + 0.8f * wax, second = 1f - 0.8f * wax;
             float strength = 0.12f * shafts;
-            C sun2 = At(SunColor, sy);
-            _beamMat.SetColor("_BaseColor", Engine.Rgba(Over(sun2.R * strength * first, _grade.R), Over(sun2.G * strength * first, _grade.G), Over(sun2.B * strength * first, _grade.B), 1f));
-            _beamMat2.SetColor("_BaseColor", Engine.Rgba(Over(sun2.R * strength * second, _grade.R), Over(sun2.G * strength * second, _grade.G), Over(sun2.B * strength * second, _grade.B), 1f));
+            C sunColour = At(SunColor, sy);
+            _beamMat.SetColor("_BaseColor", Engine.Rgba(Over(sunColour.R * strength * first, _grade.R), Over(sunColour.G * strength * first, _grade.G), Over(sunColour.B * strength * first, _grade.B), 1f));
+            _beamMat2.SetColor("_BaseColor", Engine.Rgba(Over(sunColour.R * strength * second, _grade.R), Over(sunColour.G * strength * second, _grade.G), Over(sunColour.B * strength * second, _grade.B), 1f));
         }
 
         /// <summary>
@@ -1055,8 +1055,8 @@ namespace QuestDayNight
         /// </summary>
         private static void UpdateSandbox(Vector3 head)
         {
-            float prize = Math.Min(Main.SandboxRadius.Value, MaxFloor);
-            if (prize <= 0)
+            float radius = Math.Min(Main.SandboxRadius.Value, MaxFloor);
+            if (radius <= 0)
             {
                 if (_sandbox != null && _sandbox.activeSelf) _sandbox.SetActive(false);
                 return;
@@ -1066,20 +1066,20 @@ namespace QuestDayNight
             // ground.
             if (_sandbox == null && (Time.unscaledTime < _sandboxAfter || !BuildSandbox(head))) return;
             if (!_sandbox.activeSelf) _sandbox.SetActive(true);
-            float far = Math.Min(prize * 1.25f, MaxFar);
+            float far = Math.Min(radius * 1.25f, MaxFar);
             // Only ever raises the far clip. Tick reads the far clip after this to size the dome,
             // so the dome grows with the floor.
             if (_cam.farClipPlane < far) _cam.farClipPlane = far;
             // Rescales only when the radius setting changes. OnLevelLoaded resets _sandboxFor so a
             // new floor is scaled.
-            if (prize == _sandboxFor) return;
-            _sandboxFor = prize;
+            if (radius == _sandboxFor) return;
+            _sandboxFor = radius;
             // The floor mesh is 1 m square, so the scale is the diameter. The collider is 20 m
             // thick and centred 10 m down, so its top is flush with the floor.
-            _sandboxFloor.localScale = new Vector3(prize * 2f, 1f, prize * 2f);
-            _sandboxCollider.size = new Vector3(prize * 2f, 20f, prize * 2f);
+            _sandboxFloor.localScale = new Vector3(radius * 2f, 1f, radius * 2f);
+            _sandboxCollider.size = new Vector3(radius * 2f, 20f, radius * 2f);
             // One tile every 3 m: a 300 m radius gives 600 / 3 = 200 repeats each way.
-            _floorMat.SetTextureScale("_BaseMap", new Vector2(prize * 2f / TileMetres, prize * 2f / TileMetres));
+            _floorMat.SetTextureScale("_BaseMap", new Vector2(radius * 2f / TileMetres, radius * 2f / TileMetres));
         }
 
         /// <summary>
@@ -1088,13 +1088,13 @@ namespace QuestDayNight
         /// </summary>
         private static bool BuildSandbox(Vector3 head)
         {
-            RigManager heldByPlayer = Player.RigManager;
+            RigManager rig = Player.RigManager;
             float nearest = float.MaxValue, ground = 0f;
             int layer = 0;
             foreach (RaycastHit hit in Physics.RaycastAll(head, Vector3.down, 100f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
             {
                 if (hit.distance >= nearest || hit.collider == null) continue;
-                if (heldByPlayer != null && hit.collider.transform.IsChildOf(heldByPlayer.transform)) continue;
+                if (rig != null && hit.collider.transform.IsChildOf(rig.transform)) continue;
                 nearest = hit.distance;
                 ground = hit.point.y;
                 layer = hit.collider.gameObject.layer;
@@ -1424,9 +1424,9 @@ namespace QuestDayNight
                     // The last ring and column start no quads, because their neighbours would fall
                     // past the array.
                     if (ring == DomeRings || i == DomeSegments) continue;
-                    int count2 = index + DomeSegments + 1;
-                    tris.Add(index); tris.Add(count2); tris.Add(index + 1);
-                    tris.Add(index + 1); tris.Add(count2); tris.Add(count2 + 1);
+                    int above = index + DomeSegments + 1;
+                    tris.Add(index); tris.Add(above); tris.Add(index + 1);
+                    tris.Add(index + 1); tris.Add(above); tris.Add(above + 1);
                 }
             }
             return NewMesh("Dome", verts, _colors, new Vector2[verts.Length], tris.ToArray(), 4f);
@@ -1474,9 +1474,9 @@ namespace QuestDayNight
                     byte shade = ToByte(fade);
                     cols[index] = new Color32(shade, shade, shade, 255);
                     if (ring == rings || i == segments) continue;
-                    int count3 = index + segments + 1;
-                    tris.Add(index); tris.Add(count3); tris.Add(index + 1);
-                    tris.Add(index + 1); tris.Add(count3); tris.Add(count3 + 1);
+                    int above = index + segments + 1;
+                    tris.Add(index); tris.Add(above); tris.Add(index + 1);
+                    tris.Add(index + 1); tris.Add(above); tris.Add(above + 1);
                 }
             }
             return NewMesh("Clouds", verts, cols, uvs, tris.ToArray(), 4f);
@@ -1545,8 +1545,8 @@ namespace QuestDayNight
                     float cos = MathF.Cos(a) * rings[r].ring, sin = MathF.Sin(a) * rings[r].ring;
                     int index = r * segments + i;
                     verts[index] = new Vector3(cos, sin, 0f);
-                    byte view = ToByte(rings[r].fade);
-                    cols[index] = new Color32(view, view, view, 255);
+                    byte shade = ToByte(rings[r].fade);
+                    cols[index] = new Color32(shade, shade, shade, 255);
                     uvs[index] = textured ? new Vector2(0.5f + cos * 0.5f, 0.5f + sin * 0.5f) : Vector2.zero;
                     if (r + 1 == rings.Length) continue;
                     int next = r * segments + (i + 1) % segments;

@@ -2,9 +2,8 @@ using System;
 using System.Collections.Generic;
 using BoneLib;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
+using Il2CppSLZ.Marrow;
 using UnityEngine;
-using CPhysics = Il2CppSLZ.Marrow.PhysicsRig;
-using CRig = Il2CppSLZ.Marrow.RigManager;
 using M = System.MathF;
 using Random = System.Random;
 using Vector3 = System.Numerics.Vector3;
@@ -25,7 +24,7 @@ namespace QuestDayNight
         internal static int Rating = 3;
         // 0 hidden, 1 fully here
         internal static float Shown;
-        // where it is; the debug readout uses this
+        // where it is; Sync and the radar read it
         internal static Vector3 Position;
         internal static bool Down => Shown > 0.05f;
         // the ground under it, or its own height until that is found
@@ -147,7 +146,7 @@ namespace QuestDayNight
         }
 
         internal static void Tick(UnityEngine.Vector3 headAt, UnityEngine.Vector3 eyeAt,
-            System.Numerics.Vector3 right, System.Numerics.Vector3 up,
+            Vector3 right, Vector3 up,
             bool on, int rating, float light)
         {
             // dt is capped at 50 ms, so a hitch cannot fling it or the bodies a long way in one
@@ -310,8 +309,8 @@ namespace QuestDayNight
                            * (r == 3 ? .4f + .6f * Engine.Smooth(.1f, .35f, t) : 1f);
                 int core = (int)(255f * bright);
                 float wide = 255f * bright;
-                float top = r is 3 or 5 ? .6f : .9f;
-                int outer = (int)(wide * top);
+                float shellShade = r is 3 or 5 ? .6f : .9f;
+                int outer = (int)(wide * shellShade);
 
                 // Ring is Sides + 1: the seam vertex is written twice so the texture wraps without
                 // a jump.
@@ -436,8 +435,8 @@ namespace QuestDayNight
         // Your own rig's bodies, read again only when the rig changes.
         private static void Yours()
         {
-            CRig rig = Player.RigManager;
-            CPhysics phys = rig != null ? rig.physicsRig : null;
+            RigManager rig = Player.RigManager;
+            PhysicsRig phys = rig != null ? rig.physicsRig : null;
             nint p = phys != null ? phys.Pointer : IntPtr.Zero;
             // Compared by native pointer, so the child bodies are listed again only when the
             // physics rig changes. With no rig, p is zero.
@@ -480,8 +479,7 @@ namespace QuestDayNight
             float gust = Gust[r] * Shown;
             // The core is at least 4 m, so small ratings still have a calm middle to pull toward.
             var core = M.Max(FootR[r] * 1.6f, 4f);
-            int nobjects = _bodies.Count;
-            for (int i = 0; i < nobjects; i++)
+            for (int i = 0; i < _bodies.Count; i++)
             {
                 // Positions and velocities are read only in Gather, so between gathers the push
                 // uses values up to 0.1 s old.
@@ -576,14 +574,14 @@ namespace QuestDayNight
             var cols = new List<Color32>();
             var uv = new List<Vector2>();
             var tris = new List<int>();
-            const int Rings2 = 6, Sides2 = 32;
+            const int rings = 6, sides = 32;
             const float WallDepth = 22f;
-            for (int q = 0; q <= Rings2; q++)
+            for (int q = 0; q <= rings; q++)
             {
-                float t = q / (float)Rings2;
-                for (int i = 0; i <= Sides2; i++)
+                float t = q / (float)rings;
+                for (int i = 0; i <= sides; i++)
                 {
-                    float a = i * 6.2832f / Sides2;
+                    float a = i * 6.2832f / sides;
                     // Sags 22 m at the centre, rising to 0 at the rim. The Y scale is 1, so the
                     // depth stays 22 m at every size.
                     var v = new UnityEngine.Vector3(M.Cos(a) * t, -WallDepth * (1f - t * t), M.Sin(a) * t);
@@ -592,11 +590,11 @@ namespace QuestDayNight
                     uv.Add(new Vector2(v.x * 3f, v.z * 3f));
                     // The last ring and the seam column only close the triangles of their
                     // neighbours.
-                    if (q == Rings2 || i == Sides2) continue;
-                    int k = q * (Sides2 + 1) + i;
-                    int nxt = k + Sides2 + 1;
-                    tris.Add(k); tris.Add(nxt); tris.Add(k + 1);
-                    tris.Add(k + 1); tris.Add(nxt); tris.Add(nxt + 1);
+                    if (q == rings || i == sides) continue;
+                    int k = q * (sides + 1) + i;
+                    int next = k + sides + 1;
+                    tris.Add(k); tris.Add(next); tris.Add(k + 1);
+                    tris.Add(k + 1); tris.Add(next); tris.Add(next + 1);
                 }
             }
             var m = new Mesh { name = "QuestDayNight_WallCloud", hideFlags = HideFlags.DontUnloadUnusedAsset };
@@ -618,7 +616,7 @@ namespace QuestDayNight
                 // so a wisp reads as spin.
                 byte v = (byte)(255f * (.72f + .28f * n));
                 px[i].r = v; px[i].g = v; px[i].b = v;
-                px[i].a = (byte)(255f * System.Math.Clamp(.45f + .55f * n, 0f, 1f));
+                px[i].a = (byte)(255f * Math.Clamp(.45f + .55f * n, 0f, 1f));
             }
             return Rain.Texture(px, 128, 128, TextureWrapMode.Repeat);
         }
@@ -685,22 +683,22 @@ namespace QuestDayNight
                 gust *= .995f;
                 raw[i] = low * 1.6f + (hum - lowL) * 3.5f * swell + gust * noise * .25f;
             }
-            var clip = new float[n];
+            var samples = new float[n];
             float peak = .001f;
-            for (int i = 0; i < clip.Length; i++)
+            for (int i = 0; i < samples.Length; i++)
             {
                 float v = raw[i];
                 if (i < fadeLen)
-                { float j = i / (float)fadeLen; v = v * j + raw[clip.Length + i] * (1f - j); }
-                clip[i] = v; peak = System.Math.Max(peak, System.Math.Abs(v));
+                { float j = i / (float)fadeLen; v = v * j + raw[samples.Length + i] * (1f - j); }
+                samples[i] = v; peak = Math.Max(peak, Math.Abs(v));
             }
             // Normalised so the loudest sample is 0.8. peak starts at 0.001 so a silent buffer
             // cannot divide by zero.
-            for (int i = 0; i < clip.Length; i++) clip[i] *= .8f / peak;
+            for (int i = 0; i < samples.Length; i++) samples[i] *= .8f / peak;
 
-            var ac = AudioClip.Create("QuestDayNight_Roar", clip.Length, 1, rate, false);
-            ac.SetData(clip, 0);
-            return ac;
+            var clip = AudioClip.Create("QuestDayNight_Roar", samples.Length, 1, rate, false);
+            clip.SetData(samples, 0);
+            return clip;
         }
     }
 }
