@@ -4,7 +4,6 @@ using BoneLib;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Il2CppSLZ.Marrow;
 using Il2CppSLZ.Marrow.Interaction;
-using MelonLoader;
 using UnityEngine;
 using UnityEngine.Rendering;
 using Avatar = Il2CppSLZ.VRMK.Avatar;
@@ -827,7 +826,7 @@ namespace QuestDayNight
             m.renderQueue = queue;
             if (m.HasProperty("_MainTex")) m.SetTexture("_MainTex", Texture2D.whiteTexture);
             m.SetColor("_Color", Engine.Rgba(0, 0, 0, 0));
-            m.SetFloat("_ColorMask", (float)colors);
+            m.SetFloat("_ColorMask", colors);
             m.SetFloat("_Stencil", reference);
             m.SetFloat("_StencilComp", (float)test);
             m.SetFloat("_StencilOp", (float)pass);

@@ -1,5 +1,4 @@
 using System;
-using System.Numerics;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
 using UnityEngine.Rendering;
