@@ -216,7 +216,7 @@ internal static class Engine
     // Element 0 of an Il2Cpp array: past its header of four pointer-sized fields, as Radar.Ensure
     // finds it. Writes through this land in the array the mesh or texture is then given.
     internal static unsafe T* First<T>(Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<T> array) where T : unmanaged =>
-        (T*)((IntPtr)array.Pointer + 4 * IntPtr.Size).ToPointer();
+        (T*)(array.Pointer + 4 * IntPtr.Size).ToPointer();
 
     // Builds the look rotation in float from the forward and up directions, straight into a
     // UnityEngine.Quaternion.

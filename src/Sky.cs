@@ -455,8 +455,7 @@ namespace QuestDayNight
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static float Probe(Vector3 at)
         {
-            SphericalHarmonicsL2 sh = default;
-            LightProbes.GetInterpolatedProbe(at, _gradeARenderer, out sh);
+            LightProbes.GetInterpolatedProbe(at, _gradeARenderer, out SphericalHarmonicsL2 sh);
             // Weighs the constant SH term of red, green and blue by 0.3, 0.59 and 0.11 to give one
             // brightness. This passes _gradeARenderer as the probe-lookup renderer, so it needs
             // BuildView to have run, which Tick ensures before measuring.
