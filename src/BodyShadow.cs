@@ -35,8 +35,8 @@ namespace QuestDayNight
             public Vector3 Point;
             public Vector3 Normal;
             public Vector3 Placed;
-            public Vector3 To;
-            public Vector3 From;
+            public Vector3 Slant;
+            public Vector3 Axis;
             public float Slab;
             public float Alpha = -1f;
             public bool On, Shown, Fresh, Active;
@@ -462,9 +462,9 @@ namespace QuestDayNight
                 // Transforms are written only when center, slant or axis moved more than 1e-5 m
                 // (squared 1e-10), or when Fresh.
                 if (!s.Fresh && Vector3.DistanceSquared(center, s.Placed) < 1e-10f &&
-                    Vector3.DistanceSquared(slant, s.To) < 1e-10f &&
-                    Vector3.DistanceSquared(axis, s.From) < 1e-10f) continue;
-                s.Placed = center; s.To = slant; s.From = axis;
+                    Vector3.DistanceSquared(slant, s.Slant) < 1e-10f &&
+                    Vector3.DistanceSquared(axis, s.Axis) < 1e-10f) continue;
+                s.Placed = center; s.Slant = slant; s.Axis = axis;
 
                 // Outer's forward is the surface normal and its up is slant. The scale stretches
                 // up by reach and squashes the normal to Flat (0.5 cm).
