@@ -213,8 +213,8 @@ internal static class Engine
         to->z = z;
     }
 
-    // Element 0 of an Il2Cpp array: past its header of four pointer-sized fields, as Radar.Ensure
-    // finds it. Writes through this land in the array the mesh or texture is then given.
+    // Element 0 of an Il2Cpp array: past its header of four pointer-sized fields. Writes through
+    // this land in the array the mesh or texture is then given.
     internal static unsafe T* First<T>(Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<T> array) where T : unmanaged =>
         (T*)(array.Pointer + 4 * IntPtr.Size).ToPointer();
 

@@ -365,9 +365,9 @@ namespace QuestDayNight
             Engine.Start();
 
             _native = new Il2CppStructArray<Color32>(W * H);
-            // Skips the Il2Cpp array header of four pointer-sized fields, so _px points at element
-            // 0. Pixel writes land straight in _native, which SetPixels32 then uploads.
-            _px = (Color32*)(_native.Pointer + 4 * IntPtr.Size).ToPointer();
+            // _px points at element 0, so pixel writes land straight in _native, which SetPixels32
+            // then uploads.
+            _px = Engine.First(_native);
             _noise = Sky.Fbm(128, 2718, 4, 5, 1);
 
             _tex = new Texture2D(W, H, TextureFormat.RGBA32, false);
