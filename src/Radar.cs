@@ -56,7 +56,7 @@ namespace QuestDayNight
             {
                 // Between sweeps the overlays are drawn and uploaded again each half second, so
                 // the EF4 and above warning blinks at 1 Hz.
-                if (_tornado && _ef >= 4 && (int)(Time.unscaledTime * 2f) != _blink) { _blink = (int)(Time.unscaledTime * 2f); Overlays(); _tex.SetPixels32(_native); _tex.Apply(false, false); }
+                if (_tornado && _ef >= 4 && (int)(Time.unscaledTime * 2f) != _blink) { _blink = (int)(Time.unscaledTime * 2f); Overlays(); Upload(); }
                 return;
             }
 
@@ -68,10 +68,16 @@ namespace QuestDayNight
 
             // One upload, then the rider gets ~1.2 s to read it before the next sweep.
             Overlays();
-            _tex.SetPixels32(_native);
-            _tex.Apply(false, false);
+            Upload();
             _row = -1;
             _nextSweep = Time.unscaledTime + 1.2f;
+        }
+
+        // Hands the picture in _native to the texture; it stays readable for the next sweep.
+        static void Upload()
+        {
+            _tex.SetPixels32(_native);
+            _tex.Apply(false, false);
         }
 
         static void Follow(System.Numerics.Vector3 head, System.Numerics.Vector3 forward)
@@ -377,8 +383,7 @@ namespace QuestDayNight
             // loads.
             _tex.hideFlags = HideFlags.DontUnloadUnusedAsset;
             for (int i = 0; i < W * H; i++) _px[i] = Rgb(0, 0, 0);
-            _tex.SetPixels32(_native);
-            _tex.Apply(false, false);
+            Upload();
 
             // Opaque blend, queued with the transparents.
             _mat = Sky.Blended(UnityEngine.Rendering.BlendMode.One, UnityEngine.Rendering.BlendMode.Zero, 3050, _tex);
