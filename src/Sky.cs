@@ -574,7 +574,7 @@ namespace QuestDayNight
             // Colours are copied into a new Il2Cpp array on each write.
             _domeMesh.colors32 = new Il2CppStructArray<Color32>(_colors);
 
-            if (Now.Clouds || Now.Rain > 0f || Stormy > 0.01f)
+            if (CloudsShown)
             {
                 for (int i = 0; i < _litColors.Length; i++)
                 {
@@ -662,9 +662,12 @@ namespace QuestDayNight
         /// </summary>
         private static float Over(float v, float grade) => Math.Clamp(v / Math.Max(MathF.Sqrt(grade), 0.05f), 0f, 1f);
 
+        /// <summary>The deck shows with clouds on, and rain or a storm force it.</summary>
+        private static bool CloudsShown => Now.Clouds || Now.Rain > 0f || Stormy > 0.01f;
+
         private static void UpdateClouds(float sy)
         {
-            bool showClouds = Now.Clouds || Now.Rain > 0f || Stormy > 0.01f;
+            bool showClouds = CloudsShown;
             if (_lit.enabled != showClouds)
             {
                 _lit.enabled = showClouds;
